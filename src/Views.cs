@@ -101,7 +101,7 @@ namespace PriteTor
         /// The handler is attached directly. Passing null leaves a button that does nothing when
         /// clicked.
         /// </summary>
-        public static Button Btn(string t, EventHandler h, bool primary)
+        public static Button Btn(string t, EventHandler h, bool primary = false)
         {
             Button b = new Button();
             b.Text = t;

@@ -1,0 +1,150 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PriteTor.Tests
+{
+    // The stand-in service on a free port with a fresh data folder, one for each test class.
+    public sealed class Service : IDisposable
+    {
+        public const string DemoPassword = "<demo-password>";
+        public static readonly string Root = FindRoot();
+        public readonly int Port;
+        public readonly string Data;
+        readonly Process proc;
+
+        public Service()
+        {
+            Data = Path.Combine(Path.GetTempPath(), "pritetor-test-" + Guid.NewGuid().ToString("N"));
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start(); Port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+            var psi = new ProcessStartInfo("node", "\"" + Path.Combine(Root, "src", "server.js") + "\"")
+            {
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Root
+            };
+            psi.EnvironmentVariables["CRA_PORT"] = Port.ToString();
+            psi.EnvironmentVariables["CRA_DATA"] = Data;
+            proc = Process.Start(psi);
+            proc.OutputDataReceived += (s, e) => { };
+            proc.ErrorDataReceived += (s, e) => { };
+            proc.BeginOutputReadLine(); proc.BeginErrorReadLine();
+            for (int i = 0; i < 100; i++)
+            {
+                try { using (var c = new TcpClient("127.0.0.1", Port)) return; }
+                catch (SocketException) { Thread.Sleep(100); }
+            }
+            throw new Exception("the stand-in service did not start");
+        }
+
+        public ApiClient Api(string user, string password = DemoPassword)
+        {
+            var api = new ApiClient { BaseUrl = "http://127.0.0.1:" + Port };
+            api.Post("/api/auth/login", new Dictionary<string, object> { { "username", user }, { "password", password } });
+            return api;
+        }
+
+        public void Dispose()
+        {
+            try { proc.Kill(); proc.WaitForExit(3000); } catch { }
+            try { Directory.Delete(Data, true); } catch { }
+        }
+
+        static string FindRoot()
+        {
+            for (var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); d != null; d = d.Parent)
+                if (File.Exists(Path.Combine(d.FullName, "stubs", "src", "server.js"))) return Path.Combine(d.FullName, "stubs");
+            throw new Exception("stubs/src/server.js not found");
+        }
+    }
+
+    // Drives the real window: pumps its message loop and answers modal dialogs from a timer.
+    public static class Ui
+    {
+        public static MainWin Open(Service s)
+        {
+            var w = new MainWin(s.Port.ToString(), Service.Root) { ShowInTaskbar = false };
+            w.Show();
+            Assert.True(Pump(() => Safe.Anchor == w && w.LoginShown), "login view");
+            return w;
+        }
+
+        public static MainWin Login(Service s, string user, string password = Service.DemoPassword)
+        {
+            var w = Open(s);
+            w.UITestLogin(user, password);
+            Assert.True(Pump(() => w.ShellShown), "shell after login as " + user);
+            return w;
+        }
+
+        public static bool Pump(Func<bool> done, int ms = 10000)
+        {
+            var end = DateTime.Now.AddMilliseconds(ms);
+            while (DateTime.Now < end)
+            {
+                Application.DoEvents();
+                if (done()) return true;
+                Thread.Sleep(20);
+            }
+            return done();
+        }
+
+        public static void Wait(int ms) { Pump(() => false, ms); }
+
+        public static IEnumerable<Control> All(Control root)
+        {
+            foreach (Control c in root.Controls)
+            {
+                yield return c;
+                foreach (var x in All(c)) yield return x;
+            }
+        }
+
+        public static T Find<T>(Control root, Func<T, bool> match = null) where T : Control
+        {
+            return All(root).OfType<T>().FirstOrDefault(c => match == null || match(c));
+        }
+
+        public static Button Button(Control root, string text)
+        {
+            return Find<Button>(root, b => b.Text.Contains(text));
+        }
+
+        public static bool HasText(Control root, string text)
+        {
+            return All(root).Any(c => c.Text != null && c.Text.Contains(text));
+        }
+
+        // Runs act on the next modal form (dialog or message box) that opens while trigger runs;
+        // returns that form's texts as they were when it appeared.
+        public static string OnModal(Action trigger, Action<Form> act)
+        {
+            string seen = null;
+            var t = new System.Windows.Forms.Timer { Interval = 150 };
+            t.Tick += delegate
+            {
+                var f = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Modal && x.Visible);
+                if (f == null) return;
+                t.Stop();
+                // Mono's message box paints its text, which it keeps in a private field.
+                var painted = f.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                    .Where(x => x.FieldType == typeof(string)).Select(x => (string)x.GetValue(f));
+                seen = string.Join("\n", new[] { f.Text }.Concat(All(f).Select(c => c.Text)).Concat(painted));
+                act(f);
+            };
+            t.Start();
+            trigger();
+            Pump(() => seen != null, 10000);
+            t.Stop(); t.Dispose();
+            return seen;
+        }
+    }
+}
