@@ -123,28 +123,44 @@ namespace PriteTor.Tests
             return All(root).Any(c => c.Text != null && c.Text.Contains(text));
         }
 
-        // Runs act on the next modal form (dialog or message box) that opens while trigger runs;
-        // returns that form's texts as they were when it appeared.
-        public static string OnModal(Action trigger, Action<Form> act)
+        // Runs acts, one each, on the modal forms (dialogs, message boxes) that open one after
+        // another while trigger runs; returns each form's texts as they were when it appeared.
+        public static string[] OnModals(Action trigger, params Action<Form>[] acts)
         {
-            string seen = null;
+            var seen = new List<string>();
+            var handled = new HashSet<Form>();
             var t = new System.Windows.Forms.Timer { Interval = 150 };
             t.Tick += delegate
             {
-                var f = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Modal && x.Visible);
-                if (f == null) return;
-                t.Stop();
+                var f = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Modal && x.Visible && !handled.Contains(x));
+                if (f == null || seen.Count >= acts.Length) return;
+                handled.Add(f);
                 // Mono's message box paints its text, which it keeps in a private field.
                 var painted = f.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
                     .Where(x => x.FieldType == typeof(string)).Select(x => (string)x.GetValue(f));
-                seen = string.Join("\n", new[] { f.Text }.Concat(All(f).Select(c => c.Text)).Concat(painted));
-                act(f);
+                seen.Add(string.Join("\n", new[] { f.Text }.Concat(All(f).Select(c => c.Text)).Concat(painted)));
+                acts[seen.Count - 1](f);
             };
             t.Start();
             trigger();
-            Pump(() => seen != null, 10000);
+            Pump(() => seen.Count >= acts.Length, 10000);
             t.Stop(); t.Dispose();
-            return seen;
+            return seen.ToArray();
+        }
+
+        public static string OnModal(Action trigger, Action<Form> act)
+        {
+            return OnModals(trigger, act).FirstOrDefault();
+        }
+
+        // Answers the save dialog that trigger opens with path, then closes the message that follows.
+        public static void SaveAs(Action trigger, string path)
+        {
+            OnModals(trigger, f =>
+            {
+                Find<ComboBox>(f, c => c.Text.Length > 0 && c.Text.Contains(".") && !c.Text.Contains("(")).Text = path;
+                Button(f, "Save").PerformClick();
+            }, box => box.Close());
         }
     }
 }
