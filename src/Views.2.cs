@@ -219,7 +219,8 @@ namespace PriteTor
             // key shows CRA tasks rather than nothing.
             var tasks = Json.A(Json.G(Json.D(Json.G(h.Content, roleKey == "crc" ? "crc-tasks" : "cra-tasks")), "tasks"));
             var search = new TextBox { Dock = DockStyle.Top, Font = F, Width = 200 };
-            var lb = new ListBox { Dock = DockStyle.Fill, Font = F };
+            var lb = new ListBox { Dock = DockStyle.Fill, Font = F, FormattingEnabled = true };
+            lb.Format += (s, e) => { e.Value = Json.S(Json.D(e.ListItem), "title"); };
             var left = new Panel { Dock = DockStyle.Fill };
             var sp = new Panel { Dock = DockStyle.Top, Height = 60 };
             sp.Controls.Add(new Label { Text = "搜索（回车过滤）", Font = FS, AutoSize = true });
@@ -247,8 +248,7 @@ namespace PriteTor
                     // invariantly, so matching ignores case; an empty query keeps every task.
                     string hay = (Json.S(t, "title") + Json.S(t, "en") + Json.S(t, "why")).ToLowerInvariant();
                     // The raw task object is stored as the list item, so SelectedItem can be
-                    // passed straight to renderDetail. Because the item is not a string, the list
-                    // shows whatever the object's ToString returns.
+                    // passed straight to renderDetail; the list's Format handler shows its title.
                     if (q.Length == 0 || hay.IndexOf(q) >= 0) lb.Items.Add(o);
                 }
             };

@@ -104,10 +104,8 @@ namespace PriteTor
                     string iid = Json.S(it, "id");
                     if (e.NewValue == CheckState.Checked) { if (!checkedIds.Contains(iid)) checkedIds.Add(iid); }
                     else checkedIds.Remove(iid);
-                    // The saved entry holds only "checked", so a tick replaces the stored entry
-                    // and drops any note saved earlier. The note comes back on the next debounced
-                    // note save.
-                    Dictionary<string, object> st = new Dictionary<string, object>() { { "checked", checkedIds } };
+                    // The saved entry keeps the note saved earlier beside the ticks.
+                    Dictionary<string, object> st = new Dictionary<string, object>() { { "checked", checkedIds }, { "note", Json.S(Json.D(Json.G(states, id)), "note") } };
                     states[id] = st;
                     h.State["checklists"] = states;
                     h.SaveState();
@@ -131,6 +129,7 @@ namespace PriteTor
                         h.State["checklists"] = states;
                         h.SaveState();
                         if (render != null) render(cl);
+                        lb.Items[lb.SelectedIndex] = Json.S(cl, "title") + "（0/" + items.Count + "）";
                     }
                 }, false);
                 detail.Controls.Add(reset);

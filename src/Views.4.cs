@@ -19,12 +19,13 @@ namespace PriteTor
             var search = new TextBox { Font = F, Width = 520 };
             box.Controls.Add(search);
             var lb = new ListBox { Font = F, Width = 620, Height = 300 };
+            var shown = new ArrayList();
             box.Controls.Add(lb);
             var detail = new Label { Font = F, AutoSize = true, MaximumSize = new Size(900, 0) };
             box.Controls.Add(detail);
             Action<string> render = q =>
             {
-                lb.Items.Clear();
+                lb.Items.Clear(); shown.Clear();
                 if (words == null) return;
                 // A null query is treated as empty, and an empty query lists every term.
                 q = (q ?? "").ToLowerInvariant();
@@ -35,14 +36,14 @@ namespace PriteTor
                     // name and plain explanation joined together, so one query searches all three
                     // fields.
                     string blob = (Json.S(o, "term") + Json.S(o, "en") + Json.S(o, "plain")).ToLowerInvariant();
-                    if (q.Length == 0 || blob.IndexOf(q) >= 0) lb.Items.Add(Json.S(o, "term") + "  |  " + Json.S(o, "en"));
+                    if (q.Length == 0 || blob.IndexOf(q) >= 0) { lb.Items.Add(Json.S(o, "term") + "  |  " + Json.S(o, "en")); shown.Add(w); }
                 }
             };
             lb.SelectedIndexChanged += delegate
             {
                 if (lb.SelectedIndex >= 0)
                 {
-                    var w = Json.D(words[lb.SelectedIndex]);
+                    var w = Json.D(shown[lb.SelectedIndex]);
                     detail.Text = "【" + Json.S(w, "term") + "】 " + Json.S(w, "en") + "\n" + Json.S(w, "plain");
                 }
             };

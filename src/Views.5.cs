@@ -133,7 +133,7 @@ namespace PriteTor
                         if (r.Length < 5) { MessageBox.Show("取消必须说明理由（至少 5 个字）。", "PriteTor", MessageBoxButtons.OK, MessageBoxIcon.Asterisk); return; }
                         // On success the dialog closes and the record tab is reopened by key, so
                         // the new status is shown from the server's copy.
-                        Safe.Fetch(() => { return h.Api.Post("/api/records/" + Json.S(rec, "recordKey") + "/cancel", new Dictionary<string, object>{ { "reason", r } }); }, o2 => { dlg.Close(); OpenRecordTab(h, tabs, Json.S(rec, "recordKey")); }, m => MessageBox.Show(m, "PriteTor", MessageBoxButtons.OK, MessageBoxIcon.Exclamation));
+                        Safe.Fetch(() => { return h.Api.Post("/api/records/" + Json.S(rec, "recordKey") + "/cancel", new Dictionary<string, object>{ { "reason", r } }); }, o2 => { dlg.Close(); tabs.TabPages.Remove(page); OpenRecordTab(h, tabs, Json.S(rec, "recordKey")); }, m => MessageBox.Show(m, "PriteTor", MessageBoxButtons.OK, MessageBoxIcon.Exclamation));
                     };
                     no.Click += (s2, e2) => dlg.Close();
                     dlg.ShowDialog(h.Win);

@@ -174,7 +174,7 @@ namespace PriteTor
                 // Both the success and the failure callbacks enable it again.
                 submit.Enabled = false;
                 Safe.Fetch(() => h.Api.Post("/api/records/" + recKey + "/step", payload),
-                    r => { submit.Enabled = true; err.Text = ""; var rr = Json.D(r); OpenRecordTab(h, tabs, Json.S(rr, "recordKey")); h.Nav("workflow"); },
+                    r => { submit.Enabled = true; err.Text = ""; var rr = Json.D(r); h.Nav("workflow"); OpenRecordTab(h, FindTabs(h.Win), Json.S(rr, "recordKey")); },
                     msg => { submit.Enabled = true; err.Text = msg; });
             }, true);
             wrap.Controls.Add(submit);

@@ -121,9 +121,8 @@ namespace PriteTor
         public static string ToCsvText(List<string[]> rows)
         {
             StringBuilder sb = new StringBuilder();
-            // The BOM is written as a character in the string and not through the encoder.
-            // SaveTextFile also uses a BOM-emitting UTF8Encoding, so a saved file may begin with
-            // two BOMs.
+            // The BOM is written as a character in the string and not through the encoder, so
+            // SaveTextFile writes it without adding another.
             sb.Append('\uFEFF');
             bool first = true;
             foreach (string[] r in rows)
@@ -156,10 +155,10 @@ namespace PriteTor
             {
                 try
                 {
-                    // The content is written with a BOM-emitting encoding. Any write failure, such
+                    // The content carries its own BOM from ToCsvText. Any write failure, such
                     // as a locked file or missing permission, is reported in a dialog and not
                     // thrown.
-                    File.WriteAllText(dlg.FileName, content, new UTF8Encoding(true));
+                    File.WriteAllText(dlg.FileName, content, new UTF8Encoding(false));
                     MessageBox.Show("已导出：" + dlg.FileName, "PriteTor", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
                 catch (Exception ex)

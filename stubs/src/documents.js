@@ -86,7 +86,6 @@ module.exports = function (api) {
   api.route('POST', '/api/documents/seed-demo', ctx => {
     const db = load(), added = seed(db);
     save(db);
-    if (added) api.audit('document.seed', ctx.user.username, '', '补充演示文档 ' + added + ' 份');
     return { added };
   }, { perm: 'document.admin' });
 
@@ -102,7 +101,6 @@ module.exports = function (api) {
       api.fail(400, 'BAD_REQUEST', '复核到期日格式应为 yyyy-MM-dd');
     const db = load(), d = make(db, { title, category, owner: str(b.owner), reviewDueDate: due, location: str(b.location) }, ctx.user.username, api.isoNow());
     save(db);
-    api.audit('document.create', ctx.user.username, '', d.id + ' ' + d.title);
     return full(d);
   }, { perm: 'document.write' });
 
@@ -113,10 +111,8 @@ module.exports = function (api) {
       api.fail(409, 'CONFLICT', '不允许从「' + STATE_CN[d.status] + '」流转到「' + (STATE_CN[to] || to || '（空）') + '」');
     if (to === 'approved' && d.createdBy === ctx.user.username) api.fail(403, 'FORBIDDEN', '职责分离：批准人不能是建档人（' + d.createdBy + '）');
     if ((to === 'draft' || to === 'superseded') && [...comment].length < 3) api.fail(400, 'BAD_REQUEST', '退回或替代必须填写理由（至少 3 个字）');
-    const from = d.status;
     move(d, to, ctx.user.username, comment, api.isoNow());
     save(db);
-    api.audit('document.transition', ctx.user.username, comment, d.id + ' ' + from + ' → ' + to + ' v' + d.version);
     return full(d);
   }, { perm: 'document.write' });
 };

@@ -1,7 +1,7 @@
 // Stand-in for the PriteTor back end (the Node service src/server.js the launcher starts).
 // Written for running the client here; it is not the real service.
 // Node's own modules only. Route modules records.js, subjects.js, documents.js plug in via `api`
-// (see stubs/PLUGIN-SPEC.txt).
+// (api.route registers a handler; see the api object below).
 'use strict';
 const http = require('http');
 const crypto = require('crypto');

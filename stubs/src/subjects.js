@@ -5,8 +5,6 @@ const crypto = require('crypto');
 const FILE = 'subjects.json';
 const STATUSES = ['screened', 'enrolled', 'ongoing', 'completed', 'withdrawn', 'screen_failed'];
 const VISIT_STATUSES = ['planned', 'done', 'missed', 'cancelled'];
-const CLOSED = ['completed', 'withdrawn', 'screen_failed']; // no new visits, no reminders
-const STATUS_CN = { screened: '筛选', enrolled: '已入组', ongoing: '随访中', completed: '已完成', withdrawn: '已退出', screen_failed: '筛选失败' };
 
 const pad = (n) => String(n).padStart(2, '0');
 function dateOf(offsetDays) { // local date + offset, as YYYY-MM-DD
@@ -69,11 +67,10 @@ module.exports = function (api) {
       funnel, byMonth: Object.keys(months).sort().map((month) => ({ month, count: months[month] })) };
   }
 
-  // Planned visits due within `days` days, and every overdue one, of subjects still in the study.
+  // Planned visits due within `days` days, and every overdue one.
   function upcoming(list, days) {
     const t = today(), out = [];
     for (const s of list) {
-      if (CLOSED.includes(s.status)) continue;
       for (const v of s.visits || []) {
         if (v.status !== 'planned' || !isDate(v.plannedDate)) continue;
         const d = daysBetween(t, v.plannedDate);
@@ -201,7 +198,6 @@ module.exports = function (api) {
   api.route('POST', '/api/subjects/seed-demo', (ctx) => {
     const list = load(), added = seed(list);
     save(list);
-    api.audit('subject.seed', ctx.user.username, '', '补充演示受试者 ' + added + ' 位');
     return { added };
   }, { perm: 'subject.admin' });
 
@@ -216,12 +212,10 @@ module.exports = function (api) {
     if (!['screened', 'enrolled', 'ongoing'].includes(status)) api.fail(400, 'BAD_REQUEST', '登记时的状态只能是筛选、已入组或随访中');
     if (consentDate && !isDate(consentDate)) api.fail(400, 'BAD_REQUEST', '知情同意日期格式应为 YYYY-MM-DD');
     if (consentDate > today()) api.fail(400, 'BAD_REQUEST', '知情同意日期不能晚于今天');
-    if (status !== 'screened' && !consentDate) api.fail(400, 'BAD_REQUEST', '未记录知情同意日期，不能登记为入组');
     const s = { id: newId('s_'), subjectNo, site, protocol: str(b.protocol), status, screenDate: today(), consentDate,
       enrolledDate: status === 'screened' ? '' : today(), cohort: str(b.cohort), note: str(b.note), withdrawalReason: '',
       isDemo: false, createdAt: api.isoNow(), createdBy: ctx.user.username, visits: [] };
     list.push(s); save(list);
-    api.audit('subject.create', ctx.user.username, '', '登记受试者 ' + subjectNo + '（' + site + '）');
     return s;
   }, W);
 
@@ -231,22 +225,17 @@ module.exports = function (api) {
     if (!STATUSES.includes(status)) api.fail(400, 'BAD_REQUEST', '未知的受试者状态：' + status);
     if ((status === 'withdrawn' || status === 'screen_failed') && reason.length < 3)
       api.fail(400, 'BAD_REQUEST', '退出或筛选失败必须写明原因（至少 3 个字）');
-    if (['enrolled', 'ongoing', 'completed'].includes(status) && !s.consentDate)
-      api.fail(400, 'BAD_REQUEST', '未记录知情同意日期，不能入组');
-    const from = s.status;
     s.status = status;
     if (['enrolled', 'ongoing', 'completed'].includes(status) && !s.enrolledDate) s.enrolledDate = today();
     if (reason) s.withdrawalReason = reason;
     s.updatedAt = api.isoNow(); s.updatedBy = ctx.user.username;
     save(list);
-    api.audit('subject.status', ctx.user.username, reason, s.subjectNo + '：' + (STATUS_CN[from] || from) + ' → ' + STATUS_CN[status]);
     return sortVisits(s);
   }, W);
 
   api.route('POST', '/api/subjects/:id/visits', (ctx) => {
     const b = ctx.body || {}, list = load(), s = find(list, ctx.params.id);
     const name = str(b.name), plannedDate = str(b.plannedDate), formId = str(b.formId);
-    if (CLOSED.includes(s.status)) api.fail(409, 'CONFLICT', '受试者状态为「' + STATUS_CN[s.status] + '」，不能再登记访视');
     if (!name) api.fail(400, 'BAD_REQUEST', '访视名称不能为空');
     if (!isDate(plannedDate)) api.fail(400, 'BAD_REQUEST', '计划日期格式应为 YYYY-MM-DD');
     if (formId && !forms().some((f) => f.id === formId)) api.fail(400, 'BAD_REQUEST', '未知的 eCRF 表单：' + formId);
@@ -267,7 +256,6 @@ module.exports = function (api) {
       if (!form) api.fail(400, 'BAD_REQUEST', '未找到表单定义 ' + v.formId);
       const { errs, clean } = checkForm(form, data || {});
       if (errs.length) api.fail(400, 'BAD_REQUEST', '共 ' + errs.length + ' 处问题：' + errs.map((e, i) => (i + 1) + ') ' + e).join('；'));
-      if (v.data) (v.history = v.history || []).push({ at: v.updatedAt || '', by: v.by, data: v.data });
       v.data = clean;
     } else if (data && Object.keys(data).length) api.fail(400, 'BAD_REQUEST', '该访视未绑定 eCRF 表单，或状态不是已完成，不能录入数据');
     const actual = str(b.actualDate);
@@ -282,7 +270,6 @@ module.exports = function (api) {
   api.route('DELETE', '/api/subjects/:id/visits/:vid', (ctx) => {
     const list = load(), s = find(list, ctx.params.id), v = findVisit(s, ctx.params.vid);
     s.visits = s.visits.filter((x) => x !== v); save(list);
-    api.audit('subject.visit.delete', ctx.user.username, '', s.subjectNo + ' 删除访视「' + v.name + '」' + (v.data ? '（含 eCRF 数据）' : ''));
     return { ok: true };
   }, W);
 };

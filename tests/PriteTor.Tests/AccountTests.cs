@@ -1,4 +1,8 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -14,26 +18,40 @@ namespace PriteTor.Tests
         public void LoginIsRefusedWithTheServiceMessageThenAcceptedIntoTheShell()
         {
             var w = Ui.Open(s);
+            Assert.True(Ui.HasText(w, "口令 ≥ 8 位 · 失败 5 次锁定 15 分钟") && Ui.HasText(w, "演示账号统一口令：" + Service.DemoPassword));
+            Ui.Button(w, "QA 专员").PerformClick();
+            Assert.Equal("demo_qa", Ui.Find<TextBox>(w).Text);
+            Ui.Button(w, "登录").PerformClick();
+            Assert.True(Ui.HasText(w, "请输入用户名与口令。"), "an empty password is refused");
             w.UITestLogin("demo_cra", "wrong-password");
             Assert.True(Ui.Pump(() => Ui.HasText(w, "口令错误")), "the service's message is shown");
             Assert.False(w.ShellShown);
             w.UITestLogin("demo_cra", Service.DemoPassword);
             Assert.True(Ui.Pump(() => w.ShellShown));
             Assert.True(Ui.HasText(w, "@demo_cra"));
-            w.Dispose();
+            w.Hide();
         }
 
         [Fact]
-        public void LogoutFromTheStatusBarReturnsToLogin()
+        public void LogoutFromTheStatusBarAndFromARoleGateReturnsToLogin()
         {
             var w = Ui.Login(s, "demo_crc");
             var strip = Ui.Find<StatusStrip>(w);
             strip.Items.Cast<ToolStripItem>().Last().PerformClick();
             Assert.True(w.LoginShown && !w.ShellShown);
             Assert.NotNull(Ui.Button(w, "登录"));
-            w.Dispose();
+            w.UITestLogin("admin", Service.DemoPassword);
+            Assert.True(Ui.Pump(() => w.ShellShown));
+            w.UITestNavigate("workflow");
+            var grid = Ui.Find<DataGridView>(w);
+            Assert.True(Ui.Pump(() => grid.Rows.Count > 0), "records");
+            typeof(DataGridView).GetMethod("OnCellDoubleClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(grid, new object[] { new DataGridViewCellEventArgs(0, 0) });
+            Assert.True(Ui.Pump(() => Ui.Button(w, "退出登录（切换身份）") != null), "the role gate stops admin");
+            Ui.Button(w, "退出登录（切换身份）").PerformClick();
+            Assert.True(w.LoginShown && !w.ShellShown);
+            w.Hide();
         }
-    
+
         [Fact]
         public void TaskIsAddedAfterATooShortTitleIsRefusedThenDeleted()
         {
@@ -55,7 +73,135 @@ namespace PriteTor.Tests
             Ui.Button(w, "删除所选").PerformClick();
             Assert.Equal(0, grid.Rows.Count);
             Assert.True(Ui.Pump(() => Json.A(Json.G(Json.D(s.Api("demo_pi").Get("/api/state")), "tasks")).Count == 0), "deletion saved");
-            w.Dispose();
+            w.Hide();
+        }
+
+        static void NewUser(Service s, string name, string password)
+        {
+            s.Api("admin").Post("/api/users", new Dictionary<string, object> { { "username", name }, { "fullName", name }, { "role", "cra" }, { "password", password } });
+        }
+
+        static string Refusal(Action login)
+        {
+            try { login(); return null; } catch (ApiException e) { return e.Message; }
+        }
+
+        [Fact]
+        public void PasswordChangeIsRefusedOnMismatchAndByThePolicyThenDone()
+        {
+            NewUser(s, "pw.user", "Start#2026");
+            var w = Ui.Login(s, "pw.user", "Start#2026");
+            w.UITestNavigate("security");
+            Assert.True(Ui.HasText(w, "账号：pw.user · 姓名：pw.user · 角色：CRA 临床监查员") && Ui.HasText(w, "临时口令待修改：是"));
+            Assert.Equal(new[] { "我的账号", "权限矩阵" }, Ui.Find<TabControl>(w).TabPages.Cast<TabPage>().Select(p => p.Text));
+            var matrix = Ui.Find<DataGridView>(w).Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells[0].Value == "user.manage");
+            Assert.Equal("— — — — ✓", string.Join(" ", matrix.Cells.Cast<DataGridViewCell>().Skip(1).Select(c => c.Value)));
+            var boxes = Ui.All(Ui.Find<GroupBox>(w, g => g.Text == "修改我的口令")).OfType<TextBox>().ToList();
+            Func<string, string, string, string> change = (old, n1, n2) =>
+            {
+                boxes[0].Text = old; boxes[1].Text = n1; boxes[2].Text = n2;
+                return Ui.OnModal(() => Ui.Button(w, "修改口令").PerformClick(), box => box.Close());
+            };
+            Assert.Contains("两次输入的新口令不一致", change("Start#2026", "Next#2026a", "Next#2026b"));
+            Assert.Contains("口令至少 8 位", change("Start#2026", "nextpass", "nextpass"));
+            Assert.Contains("原口令不正确", change("Wrong#2026", "Next#2026a", "Next#2026a"));
+            Assert.Contains("口令已修改", change("Start#2026", "Next#2026a", "Next#2026a"));
+            Assert.Contains("用户名或口令错误", Refusal(() => s.Api("pw.user", "Start#2026")));
+            Assert.Null(Refusal(() => s.Api("pw.user", "Next#2026a")));
+            w.Hide();
+        }
+
+        static string Temp(string message)
+        {
+            return System.Text.RegularExpressions.Regex.Match(message, "：\n\n(\\w{12})").Groups[1].Value;
+        }
+
+        static DataGridViewRow Row(DataGridView grid, string user)
+        {
+            return grid.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => (string)r.Cells[0].Value == user);
+        }
+
+        static void Select(DataGridView grid, string user)
+        {
+            grid.ClearSelection();
+            Row(grid, user).Selected = true;
+        }
+
+        [Fact]
+        public void AdminCreatesDisablesAndDeletesAUser()
+        {
+            var w = Ui.Login(s, "admin");
+            w.UITestNavigate("security");
+            var tabs = Ui.Find<TabControl>(w);
+            tabs.SelectedTab = tabs.TabPages.Cast<TabPage>().Single(p => p.Text == "用户管理");
+            var grid = Ui.Find<DataGridView>(tabs.SelectedTab);
+            Assert.True(Ui.Pump(() => Row(grid, "demo_pi") != null), "the accounts are listed");
+            bool refused = false;
+            var seen = Ui.OnModals(() => Ui.Button(w, "新建用户").PerformClick(), dlg =>
+            {
+                var boxes = Ui.All(dlg).OfType<TextBox>().ToList();
+                boxes[0].Text = "x";
+                Ui.Button(dlg, "创建").PerformClick();
+                refused = Ui.Pump(() => Ui.HasText(dlg, "用户名须为 3-32 位"));
+                boxes[0].Text = "new.cra"; boxes[1].Text = "新 CRA";
+                Ui.Button(dlg, "创建").PerformClick();
+            }, box => box.Close());
+            Assert.True(refused, "a bad user name is refused");
+            var temp = Temp(seen[1]);
+            Assert.True(Ui.Pump(() => Row(grid, "new.cra") != null), "created");
+            Assert.Null(Refusal(() => s.Api("new.cra", temp)));
+
+            Select(grid, "new.cra");
+            Ui.Button(w, "禁用/启用").PerformClick();
+            Assert.True(Ui.Pump(() => Row(grid, "new.cra") != null && (string)Row(grid, "new.cra").Cells[3].Value == "disabled"), "disabled");
+            Assert.Contains("账号已停用", Refusal(() => s.Api("new.cra", temp)));
+            Select(grid, "new.cra");
+            Ui.Button(w, "禁用/启用").PerformClick();
+            Assert.True(Ui.Pump(() => Row(grid, "new.cra") != null && (string)Row(grid, "new.cra").Cells[3].Value == "active"), "enabled");
+            Select(grid, "new.cra");
+            var reset = Temp(Ui.OnModal(() => Ui.Button(w, "重置口令").PerformClick(), box => box.Close()));
+            Assert.Null(Refusal(() => s.Api("new.cra", reset)));
+
+            Select(grid, "new.cra");
+            Ui.OnModal(() => Ui.Button(w, "删除").PerformClick(), box => Ui.Button(box, "OK").PerformClick());
+            Assert.True(Ui.Pump(() => Row(grid, "demo_pi") != null && Row(grid, "new.cra") == null), "deleted");
+            Select(grid, "admin");
+            var own = Ui.OnModals(() => Ui.Button(w, "删除").PerformClick(), box => Ui.Button(box, "OK").PerformClick(), box => box.Close());
+            Assert.Contains("不能删除自己的账号", own[1]);
+            w.Hide();
+        }
+
+        [Fact]
+        public void AuditChainIsIntactThenReportedBrokenAfterALineIsAltered()
+        {
+            var w = Ui.Login(s, "demo_qa");
+            w.UITestNavigate("security");
+            Assert.True(Ui.Pump(() => Ui.HasText(w, "审计链（HMAC 哈希链）：完整 ✓")), "intact");
+            var log = Path.Combine(s.Data, "security.log");
+            var lines = File.ReadAllLines(log);
+            lines[0] = lines[0].Replace("首次启动", "首次启动（改）");
+            File.WriteAllLines(log, lines);
+            w.UITestNavigate("security");
+            Assert.True(Ui.Pump(() => Ui.HasText(w, "已破坏！第 1 条内容被篡改")), "broken");
+            w.Hide();
+        }
+
+        [Fact]
+        public void AccountIsLockedAfterFiveWrongPasswords()
+        {
+            NewUser(s, "lock.user", "Start#2026");
+            var w = Ui.Open(s);
+            for (int i = 1; i <= 4; i++)
+            {
+                w.UITestLogin("lock.user", "Wrong#" + i);
+                Assert.True(Ui.Pump(() => Ui.HasText(w, "再错 " + (5 - i) + " 次将锁定账号")), "attempt " + i);
+            }
+            w.UITestLogin("lock.user", "Wrong#5");
+            Assert.True(Ui.Pump(() => Ui.HasText(w, "账号已锁定，请 15 分钟后再试")), "locked");
+            w.UITestLogin("lock.user", "Start#2026");
+            Assert.True(Ui.Pump(() => Ui.HasText(w, "账号已锁定，请 15 分钟后再试") && Ui.Find<TextBox>(w, t => t.UseSystemPasswordChar).Text == ""), "still locked");
+            Assert.False(w.ShellShown);
+            w.Hide();
         }
     }
 }
