@@ -34,11 +34,9 @@ module.exports = function (api) {
       const v = str(input[f.key]), name = `「${short(f.label)}」`;
       out[f.key] = v;
       if (!v) { if (f.required) errs.push(name + '为必填项'); continue; }
-      if (v.length > (f.type === 'textarea' ? 4000 : 200)) errs.push(name + '过长');
-      else if (f.type === 'select' && Array.isArray(f.options) && !f.options.includes(v)) errs.push(name + '须从选项中选择');
+      if (f.type === 'select' && Array.isArray(f.options) && !f.options.includes(v)) errs.push(name + '须从选项中选择');
       else if (/At$/.test(f.key) && !parseLocal(v, true)) errs.push(name + '格式应为 yyyy-MM-dd HH:mm');
       else if (/Date$/.test(f.key) && !parseLocal(v, false)) errs.push(name + '格式应为 yyyy-MM-dd');
-      else if (f.key === 'awarenessAt' && parseLocal(v, true) > Date.now() + 5 * 60000) errs.push(name + '不能晚于当前时间');
     }
     if (errs.length) api.fail(400, 'BAD_REQUEST', errs.join('；'));
     return out;
@@ -109,19 +107,12 @@ module.exports = function (api) {
   // Signature: both factors again (user name + password, one-time nonce), a reason and consent.
   function checkSign(u, s, rec, step) {
     s = s && typeof s === 'object' ? s : {};
-    const where = `${rec.recordKey} ${step.code}`;
     if (!str(s.username)) api.fail(400, 'BAD_REQUEST', '签名步骤需要电子签名：请填写用户名、口令、一次性验证码和签署说明');
     if (str(s.username) !== u.username) api.fail(403, 'FORBIDDEN', '签名用户名与当前登录账号不一致，不能代他人签名');
     if (str(s.reason).length < 3) api.fail(400, 'BAD_REQUEST', '签署说明至少 3 个字');
     if (s.agreed !== true && s.agreed !== 'true') api.fail(400, 'BAD_REQUEST', '请勾选签署确认后再提交');
-    if (!api.verifyPassword(u.username, String(s.password || ''))) {
-      api.audit('signature_failed', u.username, '口令不正确', where);
-      api.fail(403, 'FORBIDDEN', '签名失败：口令不正确');
-    }
-    if (!str(s.nonce) || !api.consumeNonce(u.username, str(s.nonce))) {
-      api.audit('signature_failed', u.username, '验证码无效', where);
-      api.fail(403, 'FORBIDDEN', '签名失败：一次性验证码无效、已使用或已超过 120 秒，请重新获取');
-    }
+    if (!api.verifyPassword(u.username, String(s.password || ''))) api.fail(403, 'FORBIDDEN', '签名失败：口令不正确');
+    if (!str(s.nonce) || !api.consumeNonce(u.username, str(s.nonce))) api.fail(403, 'FORBIDDEN', '签名失败：一次性验证码无效、已使用或已超过 120 秒，请重新获取');
     return str(s.reason);
   }
 
@@ -212,7 +203,6 @@ module.exports = function (api) {
     db.records = db.records.filter(r => r !== rec);
     delete db.versions[rec.recordKey];
     save(db);
-    api.audit('record_delete', ctx.user.username, '删除演示记录', rec.recordKey);
     return { ok: true };
   }, { perm: 'record.admin' });
 
