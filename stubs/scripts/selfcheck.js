@@ -1,11 +1,12 @@
 // Stand-in for the product's tray tool scripts\selfcheck.js (托盘菜单「自检内容与服务」); not the real tool.
 // Checks the content files, the data files, the security log's HMAC chain and GET /api/health.
-// Node's own modules only. It does not require src/server.js, whose loading writes into the data folder.
+// Node's own modules only. It does not require src/server.js, whose loading writes into the data folder;
+// the log's chain is checked by src/chain.js, which server.js uses too.
 'use strict';
 const fs = require('fs');
 const path = require('path');
 const http = require('http');
-const crypto = require('crypto');
+const chain = require('../src/chain');
 
 const ROOT = path.resolve(__dirname, '..');
 const DATA = path.resolve(process.env.CRA_DATA || path.join(ROOT, 'data'));
@@ -63,18 +64,8 @@ else {
   const lines = fs.existsSync(LOG) ? fs.readFileSync(LOG, 'utf8').split('\n').filter(l => l.trim()) : [];
   if (!lines.length) return report(true, name, '暂无日志条目');
   if (!fs.existsSync(KEY)) return report(false, name, '缺少密钥文件 audit.key，无法校验 ' + lines.length + ' 条');
-  const key = fs.readFileSync(KEY, 'utf8').trim();
-  let prev = '';
-  for (let i = 0; i < lines.length; i++) {
-    let e;
-    try { e = JSON.parse(lines[i]); } catch (err) { return report(false, name, '第 ' + (i + 1) + ' 条无法解析'); }
-    const { at, event, username, reason, note } = e;
-    const mac = crypto.createHmac('sha256', key).update(JSON.stringify({ at, event, username, reason, note, prev: e.prev })).digest('hex');
-    if (e.prev !== prev) return report(false, name, '第 ' + (i + 1) + ' 条的前序链接不符（有记录被删改或插入）');
-    if (e.hmac !== mac) return report(false, name, '第 ' + (i + 1) + ' 条内容被篡改（HMAC 不符）');
-    prev = e.hmac;
-  }
-  report(true, name, lines.length + ' 条，链完整');
+  const r = chain.verify(lines, fs.readFileSync(KEY, 'utf8').trim());
+  report(r.ok, name, r.ok ? lines.length + ' 条，链完整' : r.error);
 })();
 
 // 4. service: GET /api/health answers {app: "PriteTor"}

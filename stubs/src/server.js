@@ -8,6 +8,7 @@ const crypto = require('crypto');
 const fs = require('fs');
 const path = require('path');
 const url = require('url');
+const chain = require('./chain');
 
 const ROOT = path.resolve(__dirname, '..');
 const DATA = path.resolve(process.env.CRA_DATA || path.join(ROOT, 'data'));
@@ -141,32 +142,17 @@ function badUsername(u) {
 const LOG = path.join(DATA, 'security.log');
 let auditKey = '';
 let lastHmac = '';
-function entryHmac(e) {
-  const { at, event, username, reason, note, prev } = e;
-  return crypto.createHmac('sha256', auditKey).update(JSON.stringify({ at, event, username, reason, note, prev })).digest('hex');
-}
 function logLines() {
   return fs.existsSync(LOG) ? fs.readFileSync(LOG, 'utf8').split('\n').filter(l => l.trim()) : [];
 }
 api.audit = (event, username, reason, note) => {
   const e = { at: api.isoNow(), event: String(event || ''), username: String(username || ''),
     reason: String(reason == null ? '' : reason), note: String(note == null ? '' : note), prev: lastHmac };
-  e.hmac = entryHmac(e);
+  e.hmac = chain.entryHmac(auditKey, e);
   fs.appendFileSync(LOG, JSON.stringify(e) + '\n', 'utf8');
   lastHmac = e.hmac;
 };
-api.verifyChain = () => {
-  const lines = logLines();
-  let prev = '';
-  for (let i = 0; i < lines.length; i++) {
-    let e;
-    try { e = JSON.parse(lines[i]); } catch (err) { return { ok: false, count: lines.length, error: '第 ' + (i + 1) + ' 条无法解析' }; }
-    if (e.prev !== prev) return { ok: false, count: lines.length, error: '第 ' + (i + 1) + ' 条的前序链接不符（有记录被删改或插入）' };
-    if (e.hmac !== entryHmac(e)) return { ok: false, count: lines.length, error: '第 ' + (i + 1) + ' 条内容被篡改（HMAC 不符）' };
-    prev = e.hmac;
-  }
-  return { ok: true, count: lines.length, error: null };
-};
+api.verifyChain = () => chain.verify(logLines(), auditKey);
 
 // ---- sessions and one-time codes (in memory) ----
 const sessions = new Map(); // sid -> {username, lastSeen}

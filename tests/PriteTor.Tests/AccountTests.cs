@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -45,7 +44,7 @@ namespace PriteTor.Tests
             w.UITestNavigate("workflow");
             var grid = Ui.Find<DataGridView>(w);
             Assert.True(Ui.Pump(() => grid.Rows.Count > 0), "records");
-            typeof(DataGridView).GetMethod("OnCellDoubleClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(grid, new object[] { new DataGridViewCellEventArgs(0, 0) });
+            Ui.ClickCell(grid, 0, 0, true);
             Assert.True(Ui.Pump(() => Ui.Button(w, "退出登录（切换身份）") != null), "the role gate stops admin");
             Ui.Button(w, "退出登录（切换身份）").PerformClick();
             Assert.True(w.LoginShown && !w.ShellShown);

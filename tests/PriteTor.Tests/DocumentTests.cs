@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -121,7 +120,7 @@ namespace PriteTor.Tests
             var g = Registry(w);
             Assert.True(Ui.Pump(() => g.Rows.Cast<DataGridViewRow>().Any(r => (string)r.Cells[0].Value == id)), "listed " + id);
             var i = g.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells[0].Value == id).Index;
-            typeof(DataGridView).GetMethod("OnCellClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(g, new object[] { new DataGridViewCellEventArgs(1, i) });
+            Ui.ClickCell(g, 1, i);
             Assert.True(Ui.Pump(() => Ui.HasText(w, id + " · ")), "detail of " + id);
         }
 

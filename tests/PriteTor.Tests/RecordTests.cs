@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -44,14 +43,14 @@ namespace PriteTor.Tests
             var page = Submit(w, Fill(Open(w, key), "2 份知情同意书缺日期", "主要"), key);
             Assert.True(Ui.HasText(page, "角色门未通过"), "the CRC's step is closed to the CRA");
             Ui.Button(page, "退出登录").PerformClick();
-            LogIn(w, "demo_crc");
+            Ui.LogIn(w, "demo_crc");
             Submit(w, Fill(Open(w, key), "已补记日期并注明原因"), key);
             Ui.Find<StatusStrip>(w).Items.Cast<ToolStripItem>().Last().PerformClick();
-            LogIn(w, "demo_qa");
+            Ui.LogIn(w, "demo_qa");
             page = Open(w, key);
             Assert.True(Ui.HasText(page, "独立复核门未通过") && !Ui.HasText(page, "提交并签署"), "the author may not close");
             Ui.Button(page, "退出登录").PerformClick();
-            LogIn(w, "demo_pi");
+            Ui.LogIn(w, "demo_pi");
             page = Fill(Open(w, key), "整改证据齐全");
             var sig = Fill(Ui.Find<GroupBox>(page, g => g.Text.Contains("电子签名")), "demo_pi", Service.DemoPassword, spent, "复核同意关闭");
             Ui.Find<CheckBox>(sig).Checked = true;
@@ -151,8 +150,7 @@ namespace PriteTor.Tests
             Func<DataGridViewRow> row = () => grid.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => (string)r.Cells[0].Value == key);
             Assert.True(Ui.Pump(() => row() != null), key + " listed");
             tabs.SelectedIndex = 1;
-            typeof(DataGridView).GetMethod("OnCellDoubleClick", BindingFlags.Instance | BindingFlags.NonPublic)
-                .Invoke(grid, new object[] { new DataGridViewCellEventArgs(1, row().Index) });
+            Ui.ClickCell(grid, 1, row().Index, true);
             return Shown(tabs, key);
         }
 
@@ -168,13 +166,6 @@ namespace PriteTor.Tests
             Ui.Find<Button>(page, b => b.Text.Contains("完成本步骤")).PerformClick();
             Assert.True(Ui.Pump(() => page.IsDisposed), "step done: " + Ui.Find<Label>(page, l => l.ForeColor.R == 185 && l.Text.Length > 0)?.Text);
             return Shown(Ui.Find<TabControl>(w), key);
-        }
-
-        static void LogIn(MainWin w, string user)
-        {
-            Assert.True(w.LoginShown);
-            w.UITestLogin(user, Service.DemoPassword);
-            Assert.True(Ui.Pump(() => w.ShellShown));
         }
 
         // Enters values, in order, into a form's boxes (the step form's, given a record's page).

@@ -80,9 +80,16 @@ namespace PriteTor.Tests
         public static MainWin Login(Service s, string user, string password = Service.DemoPassword)
         {
             var w = Open(s);
+            LogIn(w, user, password);
+            return w;
+        }
+
+        // Logs in from the login view the window shows.
+        public static void LogIn(MainWin w, string user, string password = Service.DemoPassword)
+        {
+            Assert.True(w.LoginShown, "login view");
             w.UITestLogin(user, password);
             Assert.True(Pump(() => w.ShellShown), "shell after login as " + user);
-            return w;
         }
 
         public static bool Pump(Func<bool> done, int ms = 10000)
@@ -118,6 +125,13 @@ namespace PriteTor.Tests
             return Find<Button>(root, b => b.Text.Contains(text));
         }
 
+        // Raises a grid's cell click or double-click, which the grid offers no public way to do.
+        public static void ClickCell(DataGridView grid, int column, int row, bool twice = false)
+        {
+            typeof(DataGridView).GetMethod(twice ? "OnCellDoubleClick" : "OnCellClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .Invoke(grid, new object[] { new DataGridViewCellEventArgs(column, row) });
+        }
+
         public static bool HasText(Control root, string text)
         {
             return All(root).Any(c => c.Text != null && c.Text.Contains(text));
@@ -129,22 +143,26 @@ namespace PriteTor.Tests
         {
             var seen = new List<string>();
             var handled = new HashSet<Form>();
+            Exception failed = null;
             var t = new System.Windows.Forms.Timer { Interval = 150 };
             t.Tick += delegate
             {
                 var f = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Modal && x.Visible && !handled.Contains(x));
                 if (f == null || seen.Count >= acts.Length) return;
                 handled.Add(f);
+                // A failing act closes its form, so no dialog is left blocking the run.
                 // Mono's message box paints its text, which it keeps in a private field.
                 var painted = f.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
                     .Where(x => x.FieldType == typeof(string)).Select(x => (string)x.GetValue(f));
                 seen.Add(string.Join("\n", new[] { f.Text }.Concat(All(f).Select(c => c.Text)).Concat(painted)));
-                acts[seen.Count - 1](f);
+                try { acts[seen.Count - 1](f); }
+                catch (Exception e) { failed = e; if (f.Visible) f.Close(); }
             };
             t.Start();
             trigger();
-            Pump(() => seen.Count >= acts.Length, 10000);
+            Pump(() => seen.Count >= acts.Length || failed != null, 10000);
             t.Stop(); t.Dispose();
+            if (failed != null) throw failed;
             return seen.ToArray();
         }
 

@@ -40,28 +40,17 @@ namespace PriteTor.Tests
         }
 
         // A click (or double-click) on a grid row, raised as the grid raises it.
-        static void Click(DataGridView g, int row, bool twice = false)
-        {
-            typeof(DataGridView).GetMethod(twice ? "OnCellDoubleClick" : "OnCellClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                .Invoke(g, new object[] { new DataGridViewCellEventArgs(0, row) });
-        }
 
         static void Select(MainWin w, string no)
         {
-            Click(Grid(w, "编号"), Array.IndexOf(Col(w, "编号", 0), no));
+            Ui.ClickCell(Grid(w, "编号"), 0, Array.IndexOf(Col(w, "编号", 0), no));
             Assert.True(Ui.Pump(() => Ui.HasText(w, "受试者 " + no + " ·") && Grid(w, "访视") != null), "detail of " + no);
         }
 
-        // Answers the dialog trigger opens; a failure inside closes it, so no dialog is left blocking.
+        // Answers the dialog trigger opens, then closes it.
         static void Dialog(Action trigger, Action<Form> act)
         {
-            Exception failed = null;
-            Ui.OnModal(trigger, f =>
-            {
-                try { act(f); } catch (Exception e) { failed = e; }
-                if (f.Visible) f.Close();
-            });
-            if (failed != null) throw failed;
+            Ui.OnModal(trigger, f => { act(f); if (f.Visible) f.Close(); });
         }
 
         static string Error(Form dlg)
@@ -165,7 +154,7 @@ namespace PriteTor.Tests
             var w = Open("demo_crc");
             Select(w, "1004");
             string refusal = null, stored = null;
-            Dialog(() => Click(Grid(w, "访视"), 0, true), dlg =>
+            Dialog(() => Ui.ClickCell(Grid(w, "访视"), 0, 0, true), dlg =>
             {
                 Ui.Pump(() => Ui.Button(dlg, "保存") != null);
                 var boxes = Ui.All(dlg).OfType<TextBox>().ToArray();
