@@ -83,6 +83,7 @@ namespace PriteTor
             Controls.Add(split);
             Controls.Add(strip);
             ResumeLayout();
+            split.SplitterDistance = 170;
             LoginShown = false;
             ShellShown = true;
             Navigate("home");

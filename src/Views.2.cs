@@ -146,6 +146,7 @@ namespace PriteTor
             // Panel1 is fixed at 240 pixels, so resizing the window only widens the detail pane.
             var split = new SplitContainer { Dock = DockStyle.Fill, FixedPanel = FixedPanel.Panel1, SplitterDistance = 240, SplitterWidth = 4 };
             p.Controls.Add(split);
+            split.SplitterDistance = 240;
             var lc = Json.D(Json.G(h.Content, "lifecycle"));
             var phases = Json.A(Json.G(lc, "phases"));
 
@@ -215,6 +216,7 @@ namespace PriteTor
             LoadContent(h);
             var split = new SplitContainer { Dock = DockStyle.Fill, FixedPanel = FixedPanel.Panel1, SplitterDistance = 260, SplitterWidth = 4 };
             p.Controls.Add(split);
+            split.SplitterDistance = 260;
             // Any roleKey other than "crc" falls back to the CRA task set, so an unknown or null
             // key shows CRA tasks rather than nothing.
             var tasks = Json.A(Json.G(Json.D(Json.G(h.Content, roleKey == "crc" ? "crc-tasks" : "cra-tasks")), "tasks"));

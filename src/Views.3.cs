@@ -18,6 +18,7 @@ namespace PriteTor
             LoadContent(h);
             SplitContainer sc = new SplitContainer() { Dock = DockStyle.Fill, FixedPanel = FixedPanel.Panel1, SplitterDistance = 300, SplitterWidth = 4 };
             p.Controls.Add(sc);
+            sc.SplitterDistance = 300;
 
             IDictionary<string, object> content = Json.D(Json.G(h.Content, "checklists"));
             ArrayList clist = Json.A(Json.G(content, "checklists"));
@@ -305,6 +306,7 @@ namespace PriteTor
             LoadContent(h);
             SplitContainer sc = new SplitContainer() { Dock = DockStyle.Fill, FixedPanel = FixedPanel.Panel1, SplitterDistance = 250, SplitterWidth = 4 };
             p.Controls.Add(sc);
+            sc.SplitterDistance = 250;
             IDictionary<string, object> content = Json.D(Json.G(h.Content, "templates"));
             ArrayList tlist = Json.A(Json.G(content, "templates"));
             ListBox lb = new ListBox() { Dock = DockStyle.Fill, Font = F };
@@ -382,6 +384,7 @@ namespace PriteTor
             LoadContent(h);
             SplitContainer sc = new SplitContainer() { Dock = DockStyle.Fill, FixedPanel = FixedPanel.Panel1, SplitterDistance = 250, SplitterWidth = 4 };
             p.Controls.Add(sc);
+            sc.SplitterDistance = 250;
             IDictionary<string, object> regs = Json.D(Json.G(h.Content, "regulations"));
             ArrayList cards = Json.A(Json.G(regs, "cards"));
             ListBox lb = new ListBox() { Dock = DockStyle.Fill, Font = F };

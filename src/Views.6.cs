@@ -194,16 +194,15 @@ namespace PriteTor
             var best = Json.D(Json.G(quiz, "best")); if (best == null) { best = new Dictionary<string, object>(); quiz["best"] = best; }
             // CRA and CRC each get their own best-score bucket; every other role shares "all".
             string qk = h.Role == "cra" ? "cra" : (h.Role == "crc" ? "crc" : "all");
-            var wrongs = new ListBox { Width = 980, Height = 160, Font = F }; wrongs.Visible = false;
+            var wrongs = new ListBox { Width = 980, Height = 160, Font = F };
             Label qlab = null; RadioButton[] opts = new RadioButton[4]; Label feed = null; Label prog = null; Button next = null;
             Action render = null;
             render = () =>
             {
                 flow.Controls.Clear();
                 flow.Controls.Add(Lab("场景练习（" + qs.Count + " 题 · 选完立即看解析 · 成绩计入本账号）", new Font("Microsoft YaHei UI", 13f, FontStyle.Bold), Color.Black));
-                // On the finish screen idx equals qs.Count, so this progress line reads "n+1 / n".
-                // Example: with 10 questions it shows 11 / 10.
-                prog = Lab("第 " + (idx + 1) + " / " + qs.Count + " 题 · 已答对 " + right, F, MUT2);
+                // On the finish screen idx equals qs.Count, so the line stays at the last question.
+                prog = Lab("第 " + Math.Min(idx + 1, qs.Count) + " / " + qs.Count + " 题 · 已答对 " + right, F, MUT2);
                 flow.Controls.Add(prog);
                 if (idx >= qs.Count)
                 {
@@ -266,6 +265,7 @@ namespace PriteTor
             LoadContent(h);
             var split = new SplitContainer { Dock = DockStyle.Fill, FixedPanel = FixedPanel.Panel1, SplitterDistance = 260, SplitterWidth = 4 };
             p.Controls.Add(split);
+            split.SplitterDistance = 260;
             var cases = Json.A(Json.G(Json.D(Json.G(h.Content, "cases")), "cases"));
             var lb = new ListBox { Dock = DockStyle.Fill, Font = F };
             // Maps each list position to its case object. The position is taken before Add, so it

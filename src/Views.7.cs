@@ -185,9 +185,9 @@ namespace PriteTor {
                     var varr = Json.A(Json.G(s, "visits"));
                     if (varr != null) foreach (var v in varr) {
                         var vd = Json.D(v);
-                        // The eCRF column shows "—" when the visit has no formId. When it has one,
-                        // it shows "已录入" only if data.x is not an array, and "—" if it is.
-                        AddRow(vgrid, Json.S(vd, "name"), Json.S(vd, "plannedDate"), Json.S(vd, "actualDate"), Json.S(vd, "window"), StatusCn(Json.S(vd, "status")), Json.S(vd, "formId") == "" ? "—" : (Json.A(Json.G(Json.D(Json.G(vd, "data")), "x")) == null ? "已录入" : "—"), Json.S(vd, "by"));
+                        // The eCRF column shows "—" when the visit has no formId or no saved eCRF
+                        // data yet, and "已录入" once the data is saved.
+                        AddRow(vgrid, Json.S(vd, "name"), Json.S(vd, "plannedDate"), Json.S(vd, "actualDate"), Json.S(vd, "window"), StatusCn(Json.S(vd, "status")), Json.S(vd, "formId") == "" ? "—" : (Json.D(Json.G(vd, "data")) == null ? "—" : "已录入"), Json.S(vd, "by"));
                     }
                     detail.Controls.Add(vgrid);
                     detail.Controls.Add(Lab("双击行 → 录入/修改 eCRF 数据（服务端执行逻辑核查：必填、范围、跨字段矛盾）。", FS, MUT2));
@@ -258,7 +258,7 @@ namespace PriteTor {
             if (h.Role == "admin") bar.Controls.Add(seedBtn);
             bar.Controls.Add(filter); bar.Controls.Add(search); bar.Controls.Add(refreshBtn);
 
-            var desens = Lab("伪匿名原则：只用「中心 + 受试者编号」标识，不采集姓名/身份证/联系方式。该编号与受试者身份识别码的对应表应保存在研究中心，不进数据库。", FS, MUT2);
+            var desens = Lab("伪匿名原则：只用「中心 + 受试者编号」标识，不采集姓名/身份证/联系方式。该编号与受试者身份识别码的对应表应保存在研究中心，不进数据库。", FS, MUT2).AsDockTop();
             desens.Padding = new Padding(0, 6, 0, 6);
 
             // Docked controls are laid out in reverse order of adding. The bar is added last so it
@@ -289,7 +289,7 @@ namespace PriteTor {
             days.SelectedIndex = 1;
             var grid = Dgv("计划日期", "剩余天数", "受试者", "中心", "访视", "类型", "状态");
             grid.Dock = DockStyle.Top; grid.Height = 420;
-            var warning = Lab("", F, Color.Firebrick);
+            var warning = Lab("", F, Color.Firebrick).AsDockTop();
             Action reload = null;
             reload = delegate() {
                 // Maps the dropdown index to a number of days: 0→14, 1→30, 2→60, 3→90. Any other

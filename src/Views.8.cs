@@ -23,7 +23,7 @@ namespace PriteTor
             grid.Dock = DockStyle.Top; grid.Height = 200;
             var monthly = Dgv(new[] { "月份", "入组/筛选例数" });
             monthly.Dock = DockStyle.Top; monthly.Height = 160;
-            var statsLabel = Lab("", F, Color.Black);
+            var statsLabel = Lab("", F, Color.Black).AsDockTop();
             // All four controls dock to the top. A control added later is placed above the earlier
             // ones, so the visual order is label, chart, stage grid, then monthly grid.
             panel.Controls.Add(monthly);

@@ -118,7 +118,7 @@ namespace PriteTor
                     reload();
                 }, delegate(string msg) { MessageBox.Show("失败：" + msg, "PriteTor", MessageBoxButtons.OK, MessageBoxIcon.Warning); });
             }, false));
-            Label hint = Lab("ICH E6(R2) 8 节把必需文件分为试验前 / 中 / 后三阶段。文件不是「存着就行」：要有版本、有批准、有复核周期，且能被调阅。", FS, MUT2);
+            Label hint = Lab("ICH E6(R2) 8 节把必需文件分为试验前 / 中 / 后三阶段。文件不是「存着就行」：要有版本、有批准、有复核周期，且能被调阅。", FS, MUT2).AsDockTop();
             hint.Padding = new Padding(0, 6, 0, 6);
             // Docked controls added later are laid out first. Bar is added last, so it sits at the
             // very top, then hint, then grid, and detail fills what remains. Changing this order
@@ -133,7 +133,7 @@ namespace PriteTor
         {
             TabPage page = new TabPage("必需文件缺口扫描");
             FlowLayoutPanel bar = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 46, WrapContents = false, Padding = new Padding(0, 6, 0, 0) };
-            Label summary = Lab("", F, Color.Black);
+            Label summary = Lab("", F, Color.Black).AsDockTop();
             DataGridView grid = Dgv("阶段", "类别", "必需文件", "现存", "已批准", "判定");
             grid.Dock = DockStyle.Top; grid.Height = 430;
             Action reload = null;
@@ -171,7 +171,7 @@ namespace PriteTor
                     SaveTextFile(h, "导出缺口清单", "tmf-gaps.csv", ToCsvText(data));
                 }, delegate(string msg) { MessageBox.Show("导出失败：" + msg, "PriteTor", MessageBoxButtons.OK, MessageBoxIcon.Warning); });
             }, false));
-            Label hint = Lab("缺口扫描回答稽查 / 检查前最常见的问题：「哪些必需文件还没有？」「哪些有文件但没批准？」——先补缺失，再补批准。", FS, MUT2);
+            Label hint = Lab("缺口扫描回答稽查 / 检查前最常见的问题：「哪些必需文件还没有？」「哪些有文件但没批准？」——先补缺失，再补批准。", FS, MUT2).AsDockTop();
             hint.Padding = new Padding(0, 6, 0, 6);
             page.Controls.Add(grid); page.Controls.Add(summary); page.Controls.Add(hint); page.Controls.Add(bar);
             reload();

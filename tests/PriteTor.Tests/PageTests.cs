@@ -170,6 +170,7 @@ namespace PriteTor.Tests
             Assert.StartsWith("✔ 正确。", Answer(w, 2));
             Assert.StartsWith("✔ 正确。", Answer(w, 0));
             Assert.True(Ui.HasText(w, "本轮完成：2 / 3") && Shows(w, "受试者今天上午 9 点签署了知情同意书"));
+            Assert.True(Ui.Find<ListBox>(w, l => l.Items.Count == 1).Visible, "wrong answers listed for review");
             Assert.True(Ui.Pump(() => Json.I(Json.D(Json.G(Json.D(Json.G(State(s, "demo_crc"), "quiz")), "best")), "crc") == 2), "best saved");
             Ui.Button(w, "再练一轮").PerformClick();
             Answer(w, 0); Answer(w, 0); Answer(w, 1);

@@ -153,6 +153,7 @@ namespace PriteTor.Tests
         {
             var w = Open("demo_crc");
             Select(w, "1004");
+            Assert.Equal("—", Col(w, "访视", 5)[0]);
             string refusal = null, stored = null;
             Dialog(() => Ui.ClickCell(Grid(w, "访视"), 0, 0, true), dlg =>
             {
@@ -172,7 +173,7 @@ namespace PriteTor.Tests
             foreach (var m in new[] { "「心率（次/分）」应为数字", "「体温（℃）」超出范围", "「自上次访视以来是否发生不良事件」为必填项", "舒张压必须低于收缩压" })
                 Assert.Contains(m, refusal);
             Assert.Equal("planned", stored);
-            Assert.True(Ui.Pump(() => Col(w, "访视", 4).FirstOrDefault() == "已完成" && Col(w, "访视", 6)[0] == "demo_crc"), "visit done");
+            Assert.True(Ui.Pump(() => Col(w, "访视", 4).FirstOrDefault() == "已完成" && Col(w, "访视", 6)[0] == "demo_crc" && Col(w, "访视", 5)[0] == "已录入"), "visit done");
             w.Hide();
         }
 
