@@ -187,7 +187,7 @@ namespace PriteTor {
                         var vd = Json.D(v);
                         // The eCRF column shows "—" when the visit has no formId or no saved eCRF
                         // data yet, and "已录入" once the data is saved.
-                        AddRow(vgrid, Json.S(vd, "name"), Json.S(vd, "plannedDate"), Json.S(vd, "actualDate"), Json.S(vd, "window"), StatusCn(Json.S(vd, "status")), Json.S(vd, "formId") == "" ? "—" : (Json.D(Json.G(vd, "data")) == null ? "—" : "已录入"), Json.S(vd, "by"));
+                        AddRow(vgrid, Json.S(vd, "name"), Json.S(vd, "plannedDate"), Json.S(vd, "actualDate"), Json.S(vd, "window"), StatusCn(Json.S(vd, "status")), Json.S(vd, "formId") == "" || Json.D(Json.G(vd, "data")) == null ? "—" : "已录入", Json.S(vd, "by"));
                     }
                     detail.Controls.Add(vgrid);
                     detail.Controls.Add(Lab("双击行 → 录入/修改 eCRF 数据（服务端执行逻辑核查：必填、范围、跨字段矛盾）。", FS, MUT2));
