@@ -30,6 +30,7 @@ namespace PriteTor
             if (Data.Count == 0)
             {
                 g.DrawString("暂无数据", f, Brushes.Gray, 12f, 40f);
+                titleFont.Dispose(); f.Dispose();
                 return;
             }
             // Starting at 1 keeps the divisor nonzero when every count is zero or negative, so
@@ -68,6 +69,7 @@ namespace PriteTor
             // The note sits 8 px below the last bar.
             g.DrawString("口径：筛选=已登记受试者；完成=已完成全部访视并结题。漏斗逐层收窄，任何一层异常都要回头看流程。",
                 f, Brushes.Gray, 12f, top + Data.Count * (barH + gap) + 8);
+            titleFont.Dispose(); f.Dispose();
         }
     }
 }

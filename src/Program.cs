@@ -284,21 +284,25 @@ namespace PriteTor
                 psi.UseShellExecute = false;
                 psi.CreateNoWindow = true;
                 psi.RedirectStandardOutput = true;
-                var p = Process.Start(psi);
-                string outp = p.StandardOutput.ReadToEnd();
-                p.WaitForExit(4000);
+                string outp;
+                using (var p = Process.Start(psi))
+                {
+                    outp = p.StandardOutput.ReadToEnd();
+                    p.WaitForExit(4000);
+                }
                 foreach (var line in outp.Split('\n'))
                 {
                     // netstat -ano lines are "proto local remote state pid"; the last column is
                     // the PID, and lines with fewer than five columns (blank lines, headers) are
-                    // skipped.
+                    // skipped. findstr matches ":port" anywhere in the line, so only a local
+                    // address that ends in exactly this port counts.
                     var parts = line.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                    if (parts.Length >= 5)
+                    if (parts.Length >= 5 && parts[1].EndsWith(":" + port))
                     {
                         int pid;
                         if (int.TryParse(parts[parts.Length - 1], out pid))
                         {
-                            try { Process.GetProcessById(pid).Kill(); } catch { }
+                            try { using (var holder = Process.GetProcessById(pid)) holder.Kill(); } catch { }
                         }
                     }
                 }

@@ -23,31 +23,26 @@ namespace PriteTor
                 try
                 {
                     object r = work();
-                    // A result that arrives after the control is disposed is dropped; BeginInvoke
-                    // on a disposed control would throw on the pool thread and end the process.
-                    if (caller == null || caller.IsDisposed) return;
-                    caller.BeginInvoke(new Action(delegate
+                    Post(caller, delegate
                     {
                         // The callbacks are wrapped so an exception in UI code is swallowed rather
                         // than tearing down the message loop.
                         try { ok(r); } catch { }
-                    }));
+                    });
                 }
                 catch (ApiException ex)
                 {
-                    if (caller == null || caller.IsDisposed) return;
-                    caller.BeginInvoke(new Action(delegate
+                    Post(caller, delegate
                     {
                         try { if (err != null) err(ex.Message); } catch { }
-                    }));
+                    });
                 }
                 catch (Exception ex)
                 {
-                    if (caller == null || caller.IsDisposed) return;
-                    caller.BeginInvoke(new Action(delegate
+                    Post(caller, delegate
                     {
                         try { if (err != null) err(ex.Message); } catch { }
-                    }));
+                    });
                 }
             });
         }
@@ -57,16 +52,22 @@ namespace PriteTor
             var caller = Anchor;
             ThreadPool.QueueUserWorkItem(delegate
             {
-                // A failure in the work is only logged; done still runs, so callers cannot tell
-                // success from failure.
+                // A failure in the work is only logged, and done runs only after the work succeeded.
                 try { work(); }
-                catch (Exception e) { Program.LogLine("background: " + e.Message); }
-                if (caller == null || caller.IsDisposed) return;
-                caller.BeginInvoke(new Action(delegate
+                catch (Exception e) { Program.LogLine("background: " + e.Message); return; }
+                Post(caller, delegate
                 {
                     try { if (done != null) done(); } catch { }
-                }));
+                });
             });
+        }
+
+        // A result that arrives after the control is disposed, or once its handle is gone, is
+        // dropped; BeginInvoke would throw on the pool thread and end the process.
+        static void Post(Control caller, Action a)
+        {
+            if (caller == null || caller.IsDisposed) return;
+            try { caller.BeginInvoke(a); } catch (InvalidOperationException) { }
         }
     }
 }

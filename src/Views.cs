@@ -180,17 +180,16 @@ namespace PriteTor
             doc.PrintPage += delegate(object s, PrintPageEventArgs e)
             {
                 float y = e.MarginBounds.Top;
-                // The fonts are created on every page and never disposed.
+                // The fonts are created for each page and disposed at its end.
                 Font t = new Font("Microsoft YaHei UI", 12f, FontStyle.Bold);
                 Font b = new Font("Microsoft YaHei UI", 9.5f);
                 float line = b.GetHeight(e.Graphics) + 2;
                 e.Graphics.DrawString(header, t, Brushes.Black, e.MarginBounds.Left, y);
-                // A fixed 24-unit gap follows the header, but max is calculated from the full
-                // margin height. The last line on a full page can therefore extend about 24 units
-                // past the bottom margin.
+                // A fixed 24-unit gap follows the header, and max counts the lines that fit in the
+                // margin height left below it, so the last line ends inside the bottom margin.
                 y += 24;
-                // Example: a 900-unit margin height with a 16-unit line gives 56 lines per page.
-                int count = 0, max = (int)(e.MarginBounds.Height / line);
+                // Example: a 900-unit margin height with a 16-unit line gives 54 lines per page.
+                int count = 0, max = (int)((e.MarginBounds.Height - 24) / line);
                 bool near = false;
                 while (next < lines.Count)
                 {
@@ -202,6 +201,7 @@ namespace PriteTor
                     y += line; count++; next++;
                 }
                 e.HasMorePages = near;
+                t.Dispose(); b.Dispose();
             };
             try
             {
@@ -436,10 +436,10 @@ namespace PriteTor
         static void PageHead(Host h, Panel p, string title, string sub)
         {
             // Controls docked to Top stack in reverse order of addition. Later additions to the
-            // same panel appear above earlier ones.
-            p.Controls.Add(new Label { Text = title, Font = new Font("Microsoft YaHei UI", 16f, FontStyle.Bold), AutoSize = true, Dock = DockStyle.Top, Padding = new Padding(0, 2, 0, 2) });
+            // same panel appear above earlier ones, so the subtitle is added before the title.
             if (sub != null && sub.Length > 0)
                 p.Controls.Add(Lab(sub, FS, MUT).AsDockTop());
+            p.Controls.Add(new Label { Text = title, Font = new Font("Microsoft YaHei UI", 16f, FontStyle.Bold), AutoSize = true, Dock = DockStyle.Top, Padding = new Padding(0, 2, 0, 2) });
         }
         /// <summary>
         /// This is an extension method, which the static partial class allows. It returns the same

@@ -31,6 +31,22 @@ namespace PriteTor.Tests
             w.Hide();
         }
 
+        // Every page's requests go through Safe.Fetch and every state save through Safe.Run. Their
+        // results for a window whose handle is gone (here one not shown yet) are dropped, and the
+        // program goes on.
+        [Fact]
+        public void ResultsForAWindowWithoutAHandleAreDroppedAndTheProgramGoesOn()
+        {
+            var w = new MainWin(s.Port.ToString(), Service.Root);
+            Safe.Anchor = w;
+            Safe.Fetch(() => s.Api("demo_cra").Get("/api/state"), r => { }, m => { });
+            Safe.Run(() => s.Api("demo_cra").Put("/api/state", new Dictionary<string, object>()), null);
+            Ui.Wait(1500);
+            Assert.False(w.IsHandleCreated);
+            w.Dispose();
+            Ui.Login(s, "demo_cra").Hide();
+        }
+
         [Fact]
         public void LogoutFromTheStatusBarAndFromARoleGateReturnsToLogin()
         {

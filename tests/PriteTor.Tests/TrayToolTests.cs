@@ -72,6 +72,10 @@ namespace PriteTor.Tests
             var w = TrayMenu.Open(s);
             Ui.OnModal(() => TrayMenu.Click(w, "停止并退出"), box => Ui.Button(box, "Cancel").PerformClick());
             Assert.True(Listening(s.Port) && !w.AllowClose && w.Tray.Visible, "cancel keeps everything");
+            TrayMenu.Set("port", s.Port.ToString().Substring(0, 4));
+            TrayMenu.With(() => Ui.OnModal(() => TrayMenu.Click(w, "停止并退出"), box => Ui.Button(box, "OK").PerformClick()));
+            Assert.True(Listening(s.Port), "a launcher on a port that this one only begins with leaves it running");
+            TrayMenu.Set("port", s.Port.ToString());
             TrayMenu.With(() => Ui.OnModal(() => TrayMenu.Click(w, "停止并退出"), box => Ui.Button(box, "OK").PerformClick()));
             Assert.True(Ui.Pump(() => !Listening(s.Port)), "port freed");
             Assert.True(w.AllowClose && !w.Tray.Visible);
