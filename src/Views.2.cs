@@ -163,11 +163,11 @@ namespace PriteTor
 
             Action<int> render = idx =>
             {
-                detail.Controls.Clear();
+                ClearDisposing(detail);
                 // idx comes only from the ListBox, whose items were added one per phase in the
                 // same order, so it always indexes a valid phase.
                 var o = Json.D(phases[idx]);
-                detail.Controls.Add(Lab(Json.I(o, "n") + ". " + Json.S(o, "title") + "  ——  " + Json.S(o, "subtitle"), new Font("Microsoft YaHei UI", 13f, FontStyle.Bold), Color.Black));
+                detail.Controls.Add(Lab(Json.I(o, "n") + ". " + Json.S(o, "title") + "  ——  " + Json.S(o, "subtitle"), FH, Color.Black));
                 detail.Controls.Add(Lab("时段：" + Json.S(o, "timeline") + "    （目标）" + Json.S(o, "goal"), F, Color.FromArgb(11, 79, 74)));
                 var dgv = Dgv("步骤", "负责", "做什么", "产出");
                 // The grid grows by 22 pixels per flow step on top of a 140 base, capped at 260.
@@ -256,9 +256,9 @@ namespace PriteTor
             };
             Action<object> renderDetail = o =>
             {
-                detail.Controls.Clear();
+                ClearDisposing(detail);
                 var t = Json.D(o);
-                detail.Controls.Add(Lab(Json.S(t, "title") + "   " + Json.S(t, "en"), new Font("Microsoft YaHei UI", 13f, FontStyle.Bold), Color.Black));
+                detail.Controls.Add(Lab(Json.S(t, "title") + "   " + Json.S(t, "en"), FH, Color.Black));
                 detail.Controls.Add(Lab("阶段：" + Json.S(t, "stage"), FS, MUT));
                 detail.Controls.Add(Lab("为什么做（理念）：" + Json.S(t, "why"), F, Color.FromArgb(11, 79, 74)));
                 detail.Controls.Add(Lab("何时做：" + Json.S(t, "when"), F, Color.Black));

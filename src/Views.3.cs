@@ -56,11 +56,11 @@ namespace PriteTor
             Action<object> render = null;
             render = delegate(object o)
             {
-                detail.Controls.Clear();
+                ClearDisposing(detail);
                 IDictionary<string, object> cl = Json.D(o);
                 string id = Json.S(cl, "id");
                 ArrayList items = Json.A(Json.G(cl, "items"));
-                detail.Controls.Add(Lab(Json.S(cl, "title") + "（" + Json.S(cl, "stage") + "）", new Font("Microsoft YaHei UI", 13, FontStyle.Bold), Color.Black));
+                detail.Controls.Add(Lab(Json.S(cl, "title") + "（" + Json.S(cl, "stage") + "）", FH, Color.Black));
                 detail.Controls.Add(Lab(Json.S(cl, "intro"), FS, MUT));
                 // Height grows 24 px per item on top of an 80 px base and is capped at 520, e.g.
                 // 10 items give 320 and 25 items give 520. With the cap, long lists scroll inside
@@ -180,10 +180,9 @@ namespace PriteTor
             if (selectId != null && selectId.Length > 0 && clist != null)
                 for (int j = 0; j < clist.Count; j++)
                     if (Json.S(Json.D(clist[j]), "id") == selectId) { sel = j; break; }
-            // Setting the index raises SelectedIndexChanged, which draws the first detail view.
-            // This needs at least one checklist, because the default index 0 is set even when the
-            // list is empty.
-            lb.SelectedIndex = sel;
+            // Setting the index raises SelectedIndexChanged, which draws the first detail view; an
+            // empty list has no index to set and leaves the detail empty.
+            if (lb.Items.Count > 0) lb.SelectedIndex = sel;
         }
 
         // === 任务台 ===
@@ -241,7 +240,7 @@ namespace PriteTor
                     // The id is "t" plus the first 10 hex digits of a new GUID.
                     Dictionary<string, object> tk = new Dictionary<string, object>() { { "id", "t" + Guid.NewGuid().ToString("N").Substring(0, 10) }, { "title", t2 },
                         { "role", h.Role }, { "type", "other" }, { "site", "XX 医院" }, { "due", "" }, { "note", "" }, { "status", "todo" },
-                        { "createdAt", DateTime.Now.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'") }, { "updatedAt", DateTime.Now.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'") } };
+                        { "createdAt", DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'") }, { "updatedAt", DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'") } };
                     tasks.Add(tk);
                 }
                 h.SaveState(); render();
@@ -287,7 +286,7 @@ namespace PriteTor
                 if (tasks == null) { tasks = new ArrayList(); h.State["tasks"] = tasks; }
                 Dictionary<string, object> tk = new Dictionary<string, object>() { { "id", "t" + Guid.NewGuid().ToString("N").Substring(0, 10) }, { "title", t.Text.Trim() },
                     { "role", Convert.ToString(rl.SelectedItem) }, { "type", Convert.ToString(tt.SelectedItem) }, { "site", st.Text.Trim() }, { "due", due.Text.Trim() }, { "note", nt.Text.Trim() }, { "status", "todo" },
-                    { "createdAt", DateTime.Now.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'") }, { "updatedAt", DateTime.Now.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'") } };
+                    { "createdAt", DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'") }, { "updatedAt", DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'") } };
                 tasks.Add(tk);
                 h.SaveState();
                 after();
@@ -295,6 +294,7 @@ namespace PriteTor
             };
             cancel.Click += delegate { f.Close(); };
             f.ShowDialog(h.Win);
+            f.Dispose();
         }
 
         /// <summary>
@@ -323,9 +323,9 @@ namespace PriteTor
             sc.Panel2.Controls.Add(detail);
             Action<object> render = delegate(object o)
             {
-                detail.Controls.Clear();
+                ClearDisposing(detail);
                 IDictionary<string, object> t = Json.D(o);
-                detail.Controls.Add(Lab(Json.S(t, "title") + "  " + Json.S(t, "en"), new Font("Microsoft YaHei UI", 13, FontStyle.Bold), Color.Black));
+                detail.Controls.Add(Lab(Json.S(t, "title") + "  " + Json.S(t, "en"), FH, Color.Black));
                 Button copy = Btn("📋 复制全部内容", delegate
                 {
                     // The copied text has each section as "【label】" then its body lines, with a
@@ -401,9 +401,9 @@ namespace PriteTor
             sc.Panel2.Controls.Add(detail);
             Action<object> render = delegate(object o)
             {
-                detail.Controls.Clear();
+                ClearDisposing(detail);
                 IDictionary<string, object> c = Json.D(o);
-                detail.Controls.Add(Lab(Json.S(c, "title"), new Font("Microsoft YaHei UI", 13, FontStyle.Bold), Color.Black));
+                detail.Controls.Add(Lab(Json.S(c, "title"), FH, Color.Black));
                 detail.Controls.Add(Lab("适用范围：" + Json.S(c, "scope"), FS, MUT2));
                 ArrayList kps = Json.A(Json.G(c, "keyPoints"));
                 if (kps != null && kps.Count > 0)
@@ -433,8 +433,8 @@ namespace PriteTor
                 ArrayList rows = Json.A(Json.G(deadlines, "rows"));
                 Action showDeadlines = delegate
                 {
-                    detail.Controls.Clear();
-                    detail.Controls.Add(Lab("常用时限速查表（以方案与现行法规为准）", new Font("Microsoft YaHei UI", 13, FontStyle.Bold), Color.Black));
+                    ClearDisposing(detail);
+                    detail.Controls.Add(Lab("常用时限速查表（以方案与现行法规为准）", FH, Color.Black));
                     detail.Controls.Add(Lab(Json.S(deadlines, "note"), FS, MUT2));
                     DataGridView dg = Dgv(new string[] { "事项", "常见要求", "依据", "责任方" });
                     // 30 px per row on a 60 px base, capped at 460.

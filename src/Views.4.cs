@@ -79,7 +79,7 @@ namespace PriteTor
             // built. For example, counts 5 and 7 give "5 + 7 + ", shown as "5 + 7". With no
             // checklists the text stays "无".
             if (cl != null) { items = ""; foreach (object o in cl) items += Json.A(Json.G(Json.D(o), "items")).Count + " + "; }
-            box.Controls.Add(Lab("内容统计：生命周期 8 阶段 · 岗位手册 29 卡 · 核查清单 " + cl.Count + " 张（" + items.TrimEnd('+', ' ') + "项）· 工作流 " + wfs.Count + " 条（" + steps + " 个步骤）· 练习 " + qs.Count + " 题 · 术语 " + gl.Count + " 条", F, MUT2));
+            box.Controls.Add(Lab("内容统计：生命周期 8 阶段 · 岗位手册 29 卡 · 核查清单 " + (cl == null ? 0 : cl.Count) + " 张（" + items.TrimEnd('+', ' ') + "项）· 工作流 " + (wfs == null ? 0 : wfs.Count) + " 条（" + steps + " 个步骤）· 练习 " + (qs == null ? 0 : qs.Count) + " 题 · 术语 " + (gl == null ? 0 : gl.Count) + " 条", F, MUT2));
             box.Controls.Add(Lab("目录：D:\\PriteTor · 登录账号数据 data/accounts.json · 个人状态 data/users/<用户名>/ · 工作流记录 data/records.json · 安全日志 data/security.log", FS, MUT2));
             box.Controls.Add(Lab("免责声明：本应用为学习与工作辅助工具，不是经过法规验证的临床试验系统，内容不构成法规或医学建议。实际执行以现行法规、试验方案、伦理要求与本单位 SOP 为准。", FS, MUT2));
         }
@@ -118,7 +118,7 @@ namespace PriteTor
                         tr += (i++) + "." + Json.S(st, "name") + (Json.S(st, "type") == "signature" ? "✍️" : "") + (Json.B(st, "independentOfAuthor") ? "🔒" : "") + " → ";
                     }
                 }
-                var flowLab = Lab(tr.TrimEnd(' ', '→') + "（共 " + steps.Count + " 步）", F, Color.Black);
+                var flowLab = Lab(tr.TrimEnd(' ', '→') + "（共 " + (steps == null ? 0 : steps.Count) + " 步）", F, Color.Black);
                 flowLab.Location = new Point(12, 28);
                 flowLab.MaximumSize = new Size(1140, 0);
                 var descLab = Lab(Json.S(wd, "description"), FS, MUT2);
@@ -292,6 +292,7 @@ namespace PriteTor
             };
             cancel.Click += delegate { dlg.Close(); };
             dlg.ShowDialog(h.Win);
+            dlg.Dispose();
         }
 
         /// <summary>

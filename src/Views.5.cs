@@ -64,9 +64,9 @@ namespace PriteTor
                     string sStatus = i < currentIdx ? "✓ 完成" : (i == currentIdx ? "▶ 当前" : "待执行");
                     string sActor = "";
                     string sSign = "";
-                    // The record may hold fewer step entries than the template. Rows beyond its
-                    // steps keep an empty actor and signature instead of indexing past the end.
-                    if (i < recSteps.Count)
+                    // The record may hold fewer step entries than the template, or none. Rows beyond
+                    // its steps keep an empty actor and signature instead of indexing past the end.
+                    if (recSteps != null && i < recSteps.Count)
                     {
                         var r = Json.D(recSteps[i]);
                         sActor = Json.S(r, "completedByRole");
@@ -137,6 +137,7 @@ namespace PriteTor
                     };
                     no.Click += (s2, e2) => dlg.Close();
                     dlg.ShowDialog(h.Win);
+                    dlg.Dispose();
                 });
                 bar.Controls.Add(cancelBtn);
             }
@@ -289,6 +290,7 @@ namespace PriteTor
                 }, m => info.Text = "加载失败：" + m);
             };
             dlg.ShowDialog(h.Win);
+            dlg.Dispose();
         }
 
         /// <summary>

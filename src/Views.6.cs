@@ -199,8 +199,10 @@ namespace PriteTor
             Action render = null;
             render = () =>
             {
-                flow.Controls.Clear();
-                flow.Controls.Add(Lab("场景练习（" + qs.Count + " 题 · 选完立即看解析 · 成绩计入本账号）", new Font("Microsoft YaHei UI", 13f, FontStyle.Bold), Color.Black));
+                // The review list is kept across rounds, so it is taken out before the rest is disposed.
+                flow.Controls.Remove(wrongs);
+                ClearDisposing(flow);
+                flow.Controls.Add(Lab("场景练习（" + qs.Count + " 题 · 选完立即看解析 · 成绩计入本账号）", FH, Color.Black));
                 // On the finish screen idx equals qs.Count, so the line stays at the last question.
                 prog = Lab("第 " + Math.Min(idx + 1, qs.Count) + " / " + qs.Count + " 题 · 已答对 " + right, F, MUT2);
                 flow.Controls.Add(prog);

@@ -98,6 +98,7 @@ namespace PriteTor {
             };
             cancel.Click += delegate { d.Close(); };
             d.ShowDialog(h.Win);
+            d.Dispose();
         }
 
         static TabPage AuditTab(Host h) {
@@ -153,7 +154,7 @@ namespace PriteTor {
             var grid = Dgv("编号", "中心", "状态", "知情", "入组", "访视", "下次访视", "备注");
             grid.Dock = DockStyle.Top; grid.Height = 300;
             string currentSubject = null;
-            Action reload = null; Action loadDetail = null;
+            Action reload = null; Action loadDetail = null; int reloads = 0;
             // Both actions are declared null first so each lambda can call the other and itself.
             // The detail buttons call loadDetail() and then reload() after a change.
             loadDetail = delegate() {
@@ -229,7 +230,10 @@ namespace PriteTor {
                 // text is escaped, so a query such as "a&b" arrives as one parameter and is not
                 // split.
                 string qs = "/api/subjects?status=" + (status ?? "") + "&search=" + Uri.EscapeDataString(search.Text.Trim());
+                int mine = ++reloads;
                 Safe.Fetch(delegate { return h.Api.Get(qs); }, delegate(object o) {
+                    // Only the reply to the newest request fills the grid.
+                    if (mine != reloads) return;
                     var r = Json.D(o);
                     var arr = Json.A(Json.G(r, "subjects"));
                     grid.Rows.Clear();
@@ -250,8 +254,8 @@ namespace PriteTor {
             });
             var refreshBtn = Btn("刷新", delegate { reload(); });
             filter.SelectedIndexChanged += delegate { reload(); };
-            // Each keystroke starts a new fetch, so replies can come back out of order. Whichever
-            // reply arrives last fills the grid.
+            // Each keystroke starts a new fetch, so replies can come back out of order; a reply
+            // to an older request is dropped.
             search.TextChanged += delegate { reload(); };
             bar.Controls.Add(addBtn);
             // Only the admin role sees the button that regenerates demo subjects.

@@ -397,8 +397,8 @@ namespace PriteTor
                     }, false));
                     bottom.Controls.Add(Btn("取消", delegate { dlg.Close(); }, false));
                     flow.Controls.Add(bottom);
-                }, msg => { err.Text = "表单加载失败：" + msg; });
-            }, msg => { err.Text = "加载失败：" + msg; });
+                }, msg => { err.Text = "表单加载失败：" + msg; flow.Controls.Add(err); });
+            }, msg => { err.Text = "加载失败：" + msg; flow.Controls.Add(err); });
             dlg.ShowDialog(h.Win);
         }
 

@@ -218,6 +218,7 @@ namespace PriteTor
             FlowLayoutPanel b = new FlowLayoutPanel { Width = 460, Height = 40, WrapContents = false };
             b.Controls.Add(go); b.Controls.Add(Btn("取消", delegate { d.Close(); }, false)); p.Controls.Add(b);
             d.Controls.Add(p); d.ShowDialog(h.Win);
+            d.Dispose();
         }
 
         private static void NewDocDialog(Host h, Action done)
@@ -263,6 +264,7 @@ namespace PriteTor
             FlowLayoutPanel b = new FlowLayoutPanel { Width = 480, Height = 40, WrapContents = false };
             b.Controls.Add(go); b.Controls.Add(Btn("取消", delegate { d.Close(); }, false)); p.Controls.Add(b);
             d.Controls.Add(p); d.ShowDialog(h.Win);
+            d.Dispose();
         }
 
         public static void ExportSaeDraft(Host h, IDictionary<string, object> rec)
@@ -311,6 +313,7 @@ namespace PriteTor
         public static readonly Font F = new Font("Microsoft YaHei UI", 9.5f);
         public static readonly Font FB = new Font("Microsoft YaHei UI", 9.5f, FontStyle.Bold);
         public static readonly Font FS = new Font("Microsoft YaHei UI", 8.5f);
+        public static readonly Font FH = new Font("Microsoft YaHei UI", 13f, FontStyle.Bold);
         public static readonly Font FM = new Font("Cascadia Mono", 9f);
         static readonly Color BLUE = Color.FromArgb(13, 30, 60), MUT = Color.FromArgb(92, 107, 122), TEAL = Color.FromArgb(15, 118, 110);
         static readonly Color BLUE2 = Color.FromArgb(13, 30, 60), MUT2 = Color.FromArgb(92, 107, 122), TEAL2 = Color.FromArgb(11, 79, 74);

@@ -181,4 +181,45 @@ namespace PriteTor.Tests
             w.Hide();
         }
     }
+
+    // The stand-in run from a copy of its root without content/checklists.json, so the content
+    // it serves has no checklist section.
+    public sealed class NoChecklistService : Service
+    {
+        static string root;
+        public NoChecklistService() : base(root = CopyWithoutChecklists()) { }
+
+        static string CopyWithoutChecklists()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "pritetor-root-" + Guid.NewGuid().ToString("N"));
+            foreach (var sub in new[] { "src", "content" })
+            {
+                Directory.CreateDirectory(Path.Combine(dir, sub));
+                foreach (var f in Directory.GetFiles(Path.Combine(Root, sub)))
+                    if (Path.GetFileName(f) != "checklists.json") File.Copy(f, Path.Combine(dir, sub, Path.GetFileName(f)));
+            }
+            return dir;
+        }
+
+        public override void Dispose()
+        {
+            base.Dispose();
+            try { Directory.Delete(root, true); } catch { }
+        }
+    }
+
+    public class NoChecklistPageTests : IClassFixture<NoChecklistService>
+    {
+        readonly Service s;
+        public NoChecklistPageTests(NoChecklistService s) { this.s = s; }
+
+        [Fact]
+        public void ChecklistPageOpensEmptyWhenTheContentHasNoChecklists()
+        {
+            var w = Ui.Login(s, "demo_cra");
+            Assert.True(w.UITestNavigate("checklists"));
+            Assert.Null(Ui.Find<CheckedListBox>(w));
+            w.Hide();
+        }
+    }
 }

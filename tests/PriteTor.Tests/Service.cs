@@ -14,7 +14,7 @@ using Xunit;
 namespace PriteTor.Tests
 {
     // The stand-in service on a free port with a fresh data folder, one for each test class.
-    public sealed class Service : IDisposable
+    public class Service : IDisposable
     {
         public const string DemoPassword = "<demo-password>";
         public static readonly string Root = FindRoot();
@@ -22,14 +22,17 @@ namespace PriteTor.Tests
         public readonly string Data;
         readonly Process proc;
 
-        public Service()
+        public Service() : this(Root) { }
+
+        // The service run from another root folder, whose content/ the service serves.
+        protected Service(string root)
         {
             Data = Path.Combine(Path.GetTempPath(), "pritetor-test-" + Guid.NewGuid().ToString("N"));
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start(); Port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
-            var psi = new ProcessStartInfo("node", "\"" + Path.Combine(Root, "src", "server.js") + "\"")
+            var psi = new ProcessStartInfo("node", "\"" + Path.Combine(root, "src", "server.js") + "\"")
             {
-                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Root
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = root
             };
             psi.EnvironmentVariables["CRA_PORT"] = Port.ToString();
             psi.EnvironmentVariables["CRA_DATA"] = Data;
@@ -52,7 +55,7 @@ namespace PriteTor.Tests
             return api;
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             try { proc.Kill(); proc.WaitForExit(3000); } catch { }
             try { Directory.Delete(Data, true); } catch { }
