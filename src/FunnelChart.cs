@@ -16,6 +16,8 @@ namespace PriteTor
         public FunnelChart()
         {
             DoubleBuffered = true;
+            // Bars scale to Width, so a resize repaints the whole chart.
+            ResizeRedraw = true;
             BackColor = Color.White;
         }
 

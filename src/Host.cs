@@ -18,11 +18,16 @@ namespace PriteTor
 
         public void Nav(string key) { Win.Navigate(key); }
 
-        // 整份个人状态写回服务端，在后台线程执行，不阻塞界面
+        readonly object saving = new object();
+        volatile int saves;
+
+        // 整份个人状态写回服务端，在后台线程执行，不阻塞界面。
+        // 状态在界面线程上复制；保存依次发送，已有更新的保存时旧副本不再发送，旧状态不会覆盖新状态。
         public void SaveState()
         {
-            var state = State;
-            Safe.Run(delegate { Api.Put("/api/state", state); }, null);
+            var state = Json.Parse(Json.Write(State));
+            int n = ++saves;
+            Safe.Run(delegate { lock (saving) { if (n == saves) Api.Put("/api/state", state); } }, null);
         }
 
         public void Status(string text) { Win.SetStatus(text); }

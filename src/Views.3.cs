@@ -193,6 +193,9 @@ namespace PriteTor
             fl.Controls.Add(Lab("任务台（本账号个人任务，保存在 data/users/" + h.UserName + "/state.json）", new Font("Microsoft YaHei UI", 13, FontStyle.Bold), Color.Black));
             DataGridView g = Dgv(new string[] { "任务", "角色", "类型", "中心", "截止", "状态", "备注" });
             g.Width = 1150; g.Height = 380;
+            // The buttons below take the selected row's position as the task's position, so the
+            // rows keep the stored order and the headers do not sort.
+            foreach (DataGridViewColumn c in g.Columns) c.SortMode = DataGridViewColumnSortMode.NotSortable;
             fl.Controls.Add(g);
             Action render = delegate
             {
@@ -212,7 +215,7 @@ namespace PriteTor
             {
                 if (g.SelectedRows.Count == 0) { MessageBox.Show("请先选择一行任务。", "PriteTor", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
                 // Grid row index is used as the list index. This holds because render adds rows in
-                // list order, one per task.
+                // list order, one per task, and the grid does not sort.
                 int i = g.SelectedRows[0].Index;
                 ArrayList tasks = Json.A(Json.G(h.State, "tasks"));
                 IDictionary<string, object> t = Json.D(tasks[i]);

@@ -183,6 +183,8 @@ namespace PriteTor {
                     // 访视计划表
                     var vgrid = Dgv("访视", "计划日期", "实际日期", "窗口", "状态", "eCRF", "录入人");
                     vgrid.Width = 1160; vgrid.Height = 200;
+                    // Rows map to visits by position (below), so the headers do not sort.
+                    foreach (DataGridViewColumn c in vgrid.Columns) c.SortMode = DataGridViewColumnSortMode.NotSortable;
                     var varr = Json.A(Json.G(s, "visits"));
                     if (varr != null) foreach (var v in varr) {
                         var vd = Json.D(v);
@@ -195,9 +197,9 @@ namespace PriteTor {
                     // 单元格双击 → eCRF
                     var varr2 = Json.A(Json.G(s, "visits"));
                     // The key is the row index, not a subject number. It maps each vgrid row to
-                    // its visit dictionary in the order the rows were added. That only matches
-                    // while both loops walk the same "visits" array in the same order and no row
-                    // is sorted or removed.
+                    // its visit dictionary in the order the rows were added. That matches because
+                    // both loops walk the same "visits" array in the same order and the grid does
+                    // not sort.
                     var subjectsByNo = new Dictionary<int, IDictionary<string, object>>();
                     int ii = 0;
                     // Fills the map in the same order AddRow used above, so key 0 is the first

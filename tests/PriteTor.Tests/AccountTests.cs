@@ -88,6 +88,16 @@ namespace PriteTor.Tests
             Ui.Button(w, "删除所选").PerformClick();
             Assert.Equal(0, grid.Rows.Count);
             Assert.True(Ui.Pump(() => Json.A(Json.G(Json.D(s.Api("demo_pi").Get("/api/state")), "tasks")).Count == 0), "deletion saved");
+            // Two clicks on a column header, then the task in the first row deleted: that task goes.
+            Ui.Button(w, "添加 3 条演示任务").PerformClick();
+            for (int i = 0; i < 2; i++)
+                typeof(DataGridView).GetMethod("OnColumnHeaderMouseClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                    .Invoke(grid, new object[] { new DataGridViewCellMouseEventArgs(0, -1, 5, 5, new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0)) });
+            string first = Convert.ToString(grid.Rows[0].Cells[0].Value);
+            grid.Rows[0].Selected = true;
+            Ui.Button(w, "删除所选").PerformClick();
+            Assert.True(Ui.Pump(() => Json.A(Json.G(Json.D(s.Api("demo_pi").Get("/api/state")), "tasks")).Count == 2), "deletion saved");
+            Assert.DoesNotContain(first, Json.A(Json.G(Json.D(s.Api("demo_pi").Get("/api/state")), "tasks")).Cast<object>().Select(t => Json.S(Json.D(t), "title")));
             w.Hide();
         }
 
