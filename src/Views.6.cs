@@ -283,9 +283,9 @@ namespace PriteTor
             split.Panel2.Controls.Add(detail);
             Action<object> render = o =>
             {
-                detail.Controls.Clear();
+                ClearDisposing(detail);
                 var c = Json.D(o);
-                detail.Controls.Add(Lab(Json.S(c, "title"), new Font("Microsoft YaHei UI", 13f, FontStyle.Bold), Color.Black));
+                detail.Controls.Add(Lab(Json.S(c, "title"), FH, Color.Black));
                 detail.Controls.Add(Lab("背景：" + Json.S(c, "background"), F, Color.Black));
                 var fs = Json.A(Json.G(c, "findings"));
                 string fl = "";

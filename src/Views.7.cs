@@ -158,7 +158,7 @@ namespace PriteTor {
             // Both actions are declared null first so each lambda can call the other and itself.
             // The detail buttons call loadDetail() and then reload() after a change.
             loadDetail = delegate() {
-                detail.Controls.Clear();
+                ClearDisposing(detail);
                 if (currentSubject == null) { detail.Controls.Add(Lab("← 在上表中选择一位受试者以查看访视计划与 eCRF 数据。", FS, MUT2)); return; }
                 Safe.Fetch(delegate { return h.Api.Get("/api/subjects/" + currentSubject); }, delegate(object o) {
                     var s = Json.D(o);

@@ -27,7 +27,7 @@ namespace PriteTor
             Action<string> loadDetail = null;
             loadDetail = delegate(string id)
             {
-                detail.Controls.Clear();
+                ClearDisposing(detail);
                 if (id == null || id.Length == 0) { detail.Controls.Add(Lab("← 选择一条文档查看版本链与可用的状态流转。", FS, MUT2)); return; }
                 Safe.Fetch(delegate { return h.Api.Get("/api/documents/" + id); }, delegate(object o)
                 {
