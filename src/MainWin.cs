@@ -91,10 +91,7 @@ namespace PriteTor
 
         public void Navigate(string key)
         {
-            var old = new List<Control>();
-            foreach (Control c in split.Panel2.Controls) old.Add(c);
-            split.Panel2.Controls.Clear();
-            foreach (Control c in old) c.Dispose();
+            Views.ClearDisposing(split.Panel2);
             navigating = true;
             nav.SelectedIndex = Array.FindIndex(NavItems, it => it[0] == key);
             navigating = false;

@@ -441,9 +441,9 @@ namespace PriteTor
                 p.Controls.Add(Lab(sub, FS, MUT).AsDockTop());
             p.Controls.Add(new Label { Text = title, Font = new Font("Microsoft YaHei UI", 16f, FontStyle.Bold), AutoSize = true, Dock = DockStyle.Top, Padding = new Padding(0, 2, 0, 2) });
         }
-        // Empties a detail pane that is rebuilt on each selection, disposing what it held so the
-        // handles of the old controls are released.
-        static void ClearDisposing(Control c)
+        // Empties a page or a detail pane that is rebuilt, disposing what it held so the handles of
+        // the old controls are released.
+        internal static void ClearDisposing(Control c)
         {
             while (c.Controls.Count > 0) c.Controls[0].Dispose();
         }

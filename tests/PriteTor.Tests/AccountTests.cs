@@ -96,8 +96,9 @@ namespace PriteTor.Tests
             string first = Convert.ToString(grid.Rows[0].Cells[0].Value);
             grid.Rows[0].Selected = true;
             Ui.Button(w, "删除所选").PerformClick();
-            Assert.True(Ui.Pump(() => Json.A(Json.G(Json.D(s.Api("demo_pi").Get("/api/state")), "tasks")).Count == 2), "deletion saved");
-            Assert.DoesNotContain(first, Json.A(Json.G(Json.D(s.Api("demo_pi").Get("/api/state")), "tasks")).Cast<object>().Select(t => Json.S(Json.D(t), "title")));
+            System.Collections.ArrayList saved = null;
+            Assert.True(Ui.Pump(() => (saved = Json.A(Json.G(Json.D(s.Api("demo_pi").Get("/api/state")), "tasks"))).Count == 2), "deletion saved");
+            Assert.DoesNotContain(first, saved.Cast<object>().Select(t => Json.S(Json.D(t), "title")));
             w.Hide();
         }
 
