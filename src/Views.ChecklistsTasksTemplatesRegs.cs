@@ -190,7 +190,7 @@ namespace PriteTor
         {
             FlowLayoutPanel fl = new FlowLayoutPanel() { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new Padding(0) };
             p.Controls.Add(fl);
-            fl.Controls.Add(Lab("任务台（本账号个人任务，保存在 data/users/" + h.UserName + "/state.json）", new Font("Microsoft YaHei UI", 13, FontStyle.Bold), Color.Black));
+            fl.Controls.Add(Lab("任务台（本账号个人任务，保存在 data/users/" + h.UserName + "/state.json）", FH, Color.Black));
             DataGridView g = Dgv(new string[] { "任务", "角色", "类型", "中心", "截止", "状态", "备注" });
             g.Width = 1150; g.Height = 380;
             // The buttons below take the selected row's position as the task's position, so the
@@ -352,7 +352,7 @@ namespace PriteTor
                     catch { MessageBox.Show("复制失败，请手动选择文本。", "PriteTor", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
                 }, false);
                 detail.Controls.Add(copy);
-                detail.Controls.Add(Lab("用途：" + Json.S(t, "purpose"), F, TEAL2));
+                detail.Controls.Add(Lab("用途：" + Json.S(t, "purpose"), F, DARK_TEAL));
                 detail.Controls.Add(Lab("用法：" + Json.S(t, "usage"), F, Color.Black));
                 ArrayList sections = Json.A(Json.G(t, "sections"));
                 if (sections != null)
@@ -407,7 +407,7 @@ namespace PriteTor
                 ClearDisposing(detail);
                 IDictionary<string, object> c = Json.D(o);
                 detail.Controls.Add(Lab(Json.S(c, "title"), FH, Color.Black));
-                detail.Controls.Add(Lab("适用范围：" + Json.S(c, "scope"), FS, MUT2));
+                detail.Controls.Add(Lab("适用范围：" + Json.S(c, "scope"), FS, MUT));
                 ArrayList kps = Json.A(Json.G(c, "keyPoints"));
                 if (kps != null && kps.Count > 0)
                 {
@@ -438,7 +438,7 @@ namespace PriteTor
                 {
                     ClearDisposing(detail);
                     detail.Controls.Add(Lab("常用时限速查表（以方案与现行法规为准）", FH, Color.Black));
-                    detail.Controls.Add(Lab(Json.S(deadlines, "note"), FS, MUT2));
+                    detail.Controls.Add(Lab(Json.S(deadlines, "note"), FS, MUT));
                     DataGridView dg = Dgv(new string[] { "事项", "常见要求", "依据", "责任方" });
                     // 30 px per row on a 60 px base, capped at 460.
                     dg.Width = 900; dg.Height = Math.Min(60 + rows.Count * 30, 460);
@@ -448,7 +448,7 @@ namespace PriteTor
                         AddRow(dg, new string[] { Json.S(editem, "item"), Json.S(editem, "usual"), Json.S(editem, "basis"), Json.S(editem, "role") });
                     }
                     detail.Controls.Add(dg);
-                    detail.Controls.Add(Lab(Json.S(regs, "disclaimer"), FS, MUT2));
+                    detail.Controls.Add(Lab(Json.S(regs, "disclaimer"), FS, MUT));
                 };
                 // The deadline entry is added after the card indexes are mapped, so it is the last
                 // item and has no entry in idx.

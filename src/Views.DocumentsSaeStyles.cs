@@ -28,7 +28,7 @@ namespace PriteTor
             loadDetail = delegate(string id)
             {
                 ClearDisposing(detail);
-                if (id == null || id.Length == 0) { detail.Controls.Add(Lab("← 选择一条文档查看版本链与可用的状态流转。", FS, MUT2)); return; }
+                if (id == null || id.Length == 0) { detail.Controls.Add(Lab("← 选择一条文档查看版本链与可用的状态流转。", FS, MUT)); return; }
                 Safe.Fetch(delegate { return h.Api.Get("/api/documents/" + id); }, delegate(object o)
                 {
                     IDictionary<string, object> d = Json.D(o);
@@ -39,7 +39,7 @@ namespace PriteTor
                     Label l1 = Lab(top, F, Color.Black); l1.Location = new Point(12, 26); l1.MaximumSize = new Size(1130, 0);
                     string rev = "存放位置：" + DocShow(Json.S(d, "location")) + "　复核到期：" + DocShow(Json.S(d, "reviewDueDate")) +
                         (Json.B(d, "overdue") ? "　⚠ 已过期" : "");
-                    Label l2 = Lab(rev, FS, Json.B(d, "overdue") ? Color.Firebrick : MUT2); l2.Location = new Point(12, 52); l2.MaximumSize = new Size(1130, 0);
+                    Label l2 = Lab(rev, FS, Json.B(d, "overdue") ? Color.Firebrick : MUT); l2.Location = new Point(12, 52); l2.MaximumSize = new Size(1130, 0);
                     card.Controls.Add(l1); card.Controls.Add(l2);
                     FlowLayoutPanel acts = new FlowLayoutPanel { Location = new Point(10, 78), Width = 1130, Height = 34, WrapContents = false };
                     // The server supplies the allowed next states. An empty or absent list means a
@@ -60,7 +60,7 @@ namespace PriteTor
                             acts.Controls.Add(b);
                         }
                     }
-                    else acts.Controls.Add(Lab("（终态：无可用流转）", FS, MUT2));
+                    else acts.Controls.Add(Lab("（终态：无可用流转）", FS, MUT));
                     card.Controls.Add(acts);
                     detail.Controls.Add(card);
                     detail.Controls.Add(Lab("版本链（每次修订 / 流转都会追加一条，谁在何时因为什么改动都可追溯）：", F, Color.Black));
@@ -70,7 +70,7 @@ namespace PriteTor
                     // dash.
                     if (ver != null) foreach (object v in ver) { IDictionary<string, object> vv = Json.D(v); AddRow(vg, "v" + Json.S(vv, "version"), Json.S(vv, "at"), Json.S(vv, "action"), Json.S(vv, "by"), DocShow(Json.S(vv, "from")) + " → " + DocStateCn(Json.S(vv, "to")), Json.S(vv, "comment")); }
                     detail.Controls.Add(vg);
-                    detail.Controls.Add(Lab("提示：批准人不能是建档人（职责分离）；退回或替代必须写明理由。", FS, MUT2));
+                    detail.Controls.Add(Lab("提示：批准人不能是建档人（职责分离）；退回或替代必须写明理由。", FS, MUT));
                 }, delegate(string msg) { detail.Controls.Add(Lab("加载失败：" + msg, F, Color.Firebrick)); });
             };
             // Header clicks have RowIndex -1 and are ignored. Column 0 holds the document id.
@@ -118,7 +118,7 @@ namespace PriteTor
                     reload();
                 }, delegate(string msg) { MessageBox.Show("失败：" + msg, "PriteTor", MessageBoxButtons.OK, MessageBoxIcon.Warning); });
             }, false));
-            Label hint = Lab("ICH E6(R2) 8 节把必需文件分为试验前 / 中 / 后三阶段。文件不是「存着就行」：要有版本、有批准、有复核周期，且能被调阅。", FS, MUT2).AsDockTop();
+            Label hint = Lab("ICH E6(R2) 8 节把必需文件分为试验前 / 中 / 后三阶段。文件不是「存着就行」：要有版本、有批准、有复核周期，且能被调阅。", FS, MUT).AsDockTop();
             hint.Padding = new Padding(0, 6, 0, 6);
             // Docked controls added later are laid out first. Bar is added last, so it sits at the
             // very top, then hint, then grid, and detail fills what remains. Changing this order
@@ -171,7 +171,7 @@ namespace PriteTor
                     SaveTextFile(h, "导出缺口清单", "tmf-gaps.csv", ToCsvText(data));
                 }, delegate(string msg) { MessageBox.Show("导出失败：" + msg, "PriteTor", MessageBoxButtons.OK, MessageBoxIcon.Warning); });
             }, false));
-            Label hint = Lab("缺口扫描回答稽查 / 检查前最常见的问题：「哪些必需文件还没有？」「哪些有文件但没批准？」——先补缺失，再补批准。", FS, MUT2).AsDockTop();
+            Label hint = Lab("缺口扫描回答稽查 / 检查前最常见的问题：「哪些必需文件还没有？」「哪些有文件但没批准？」——先补缺失，再补批准。", FS, MUT).AsDockTop();
             hint.Padding = new Padding(0, 6, 0, 6);
             page.Controls.Add(grid); page.Controls.Add(summary); page.Controls.Add(hint); page.Controls.Add(bar);
             reload();
@@ -200,7 +200,7 @@ namespace PriteTor
             Form d = new Form { Text = "文档流转 → " + DocStateCn(to), Width = 520, Height = needReason ? 310 : 240, StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, Font = F };
             FlowLayoutPanel p = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(14) };
             p.Controls.Add(Lab("将文档 " + docId + " 流转为「" + DocStateCn(to) + "」。", F, Color.Black));
-            if (to == "approved") p.Controls.Add(Lab("职责分离：批准人不能是建档人，系统会核对当前账号。", FS, MUT2));
+            if (to == "approved") p.Controls.Add(Lab("职责分离：批准人不能是建档人，系统会核对当前账号。", FS, MUT));
             TextBox comment = new TextBox { Width = 440, Font = F, Multiline = true, Height = 60 };
             Label err = Lab("", FS, Color.Firebrick);
             p.Controls.Add(Lab(needReason ? "理由（必填，至少 3 个字）：" : "备注（可选）：", F, Color.Black)); p.Controls.Add(comment); p.Controls.Add(err);
@@ -316,7 +316,7 @@ namespace PriteTor
         public static readonly Font FH = new Font("Microsoft YaHei UI", 13f, FontStyle.Bold);
         public static readonly Font FM = new Font("Cascadia Mono", 9f);
         static readonly Color BLUE = Color.FromArgb(13, 30, 60), MUT = Color.FromArgb(92, 107, 122), TEAL = Color.FromArgb(15, 118, 110);
-        static readonly Color BLUE2 = Color.FromArgb(13, 30, 60), MUT2 = Color.FromArgb(92, 107, 122), TEAL2 = Color.FromArgb(11, 79, 74);
+        static readonly Color DARK_TEAL = Color.FromArgb(11, 79, 74);
 
         /// <summary>
         /// List controls display ToString(), so Label is what the user sees, while Version travels

@@ -14,7 +14,7 @@ namespace PriteTor
             LoadContent(h);
             var box = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new Padding(0) };
             p.Controls.Add(box);
-            box.Controls.Add(Lab("术语表（输入关键词过滤，回车应用）", new Font("Microsoft YaHei UI", 13, FontStyle.Bold), Color.Black));
+            box.Controls.Add(Lab("术语表（输入关键词过滤，回车应用）", FH, Color.Black));
             var words = Json.A(Json.G(Json.D(Json.G(h.Content, "glossary")), "terms"));
             var search = new TextBox { Font = F, Width = 520 };
             box.Controls.Add(search);
@@ -79,9 +79,9 @@ namespace PriteTor
             // built. For example, counts 5 and 7 give "5 + 7 + ", shown as "5 + 7". With no
             // checklists the text stays "无".
             if (cl != null) { items = ""; foreach (object o in cl) items += Json.A(Json.G(Json.D(o), "items")).Count + " + "; }
-            box.Controls.Add(Lab("内容统计：生命周期 8 阶段 · 岗位手册 29 卡 · 核查清单 " + (cl == null ? 0 : cl.Count) + " 张（" + items.TrimEnd('+', ' ') + "项）· 工作流 " + (wfs == null ? 0 : wfs.Count) + " 条（" + steps + " 个步骤）· 练习 " + (qs == null ? 0 : qs.Count) + " 题 · 术语 " + (gl == null ? 0 : gl.Count) + " 条", F, MUT2));
-            box.Controls.Add(Lab("目录：D:\\PriteTor · 登录账号数据 data/accounts.json · 个人状态 data/users/<用户名>/ · 工作流记录 data/records.json · 安全日志 data/security.log", FS, MUT2));
-            box.Controls.Add(Lab("免责声明：本应用为学习与工作辅助工具，不是经过法规验证的临床试验系统，内容不构成法规或医学建议。实际执行以现行法规、试验方案、伦理要求与本单位 SOP 为准。", FS, MUT2));
+            box.Controls.Add(Lab("内容统计：生命周期 8 阶段 · 岗位手册 29 卡 · 核查清单 " + (cl == null ? 0 : cl.Count) + " 张（" + items.TrimEnd('+', ' ') + "项）· 工作流 " + (wfs == null ? 0 : wfs.Count) + " 条（" + steps + " 个步骤）· 练习 " + (qs == null ? 0 : qs.Count) + " 题 · 术语 " + (gl == null ? 0 : gl.Count) + " 条", F, MUT));
+            box.Controls.Add(Lab("目录：D:\\PriteTor · 登录账号数据 data/accounts.json · 个人状态 data/users/<用户名>/ · 工作流记录 data/records.json · 安全日志 data/security.log", FS, MUT));
+            box.Controls.Add(Lab("免责声明：本应用为学习与工作辅助工具，不是经过法规验证的临床试验系统，内容不构成法规或医学建议。实际执行以现行法规、试验方案、伦理要求与本单位 SOP 为准。", FS, MUT));
         }
 
         // ---------- Workflow (procedure library + my records) ----------
@@ -121,7 +121,7 @@ namespace PriteTor
                 var flowLab = Lab(tr.TrimEnd(' ', '→') + "（共 " + (steps == null ? 0 : steps.Count) + " 步）", F, Color.Black);
                 flowLab.Location = new Point(12, 28);
                 flowLab.MaximumSize = new Size(1140, 0);
-                var descLab = Lab(Json.S(wd, "description"), FS, MUT2);
+                var descLab = Lab(Json.S(wd, "description"), FS, MUT);
                 descLab.Location = new Point(12, 58);
                 descLab.MaximumSize = new Size(1140, 0);
                 var newBtn = Btn("＋ 新建记录", delegate
@@ -168,7 +168,7 @@ namespace PriteTor
                 // which is passed to the open callback.
                 if (e.RowIndex >= 0) open(Convert.ToString(grid.Rows[e.RowIndex].Cells[0].Value));
             };
-            parent.Controls.Add(Lab("双击行打开记录。记录为共享受控记录：不同角色账号按步骤角色门推进（含双要素电子签名）。", FS, MUT2));
+            parent.Controls.Add(Lab("双击行打开记录。记录为共享受控记录：不同角色账号按步骤角色门推进（含双要素电子签名）。", FS, MUT));
             // The demo-regeneration button is added only when the current role is "admin".
             if (h.Role == "admin")
                 parent.Controls.Add(Btn("↻ 重新生成演示记录", delegate
@@ -253,7 +253,7 @@ namespace PriteTor
             }
             var err = new Label { Location = new Point(16, y + 4), Width = 470, Font = F, ForeColor = Color.FromArgb(185, 28, 28) };
             dlg.Controls.Add(err);
-            var ok = new Button { Text = "创建记录", Location = new Point(260, y + 40), Width = 110, Font = FB, BackColor = BLUE2, ForeColor = Color.White, FlatStyle = FlatStyle.Flat };
+            var ok = new Button { Text = "创建记录", Location = new Point(260, y + 40), Width = 110, Font = FB, BackColor = BLUE, ForeColor = Color.White, FlatStyle = FlatStyle.Flat };
             var cancel = new Button { Text = "取消", Location = new Point(380, y + 40), Width = 90 };
             dlg.Controls.Add(ok); dlg.Controls.Add(cancel);
             ok.Click += delegate

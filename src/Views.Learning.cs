@@ -31,7 +31,7 @@ namespace PriteTor
                 // width only and grow vertically, so long text can run past the box bottom.
                 var gb = new GroupBox { Text = Json.S(r, "title") + "（" + Json.S(r, "en") + "）", Font = FB, Width = 1150, Height = 190, Margin = new Padding(0, 0, 0, 8) };
                 var lbl_employer = Lab("受雇：" + Json.S(r, "employer"), F, Color.Black); lbl_employer.Location = new Point(12, 24);
-                var lbl_mission = Lab("使命：" + Json.S(r, "mission"), F, Color.FromArgb(11, 79, 74)); lbl_mission.Location = new Point(12, 48); lbl_mission.MaximumSize = new Size(1120, 0);
+                var lbl_mission = Lab("使命：" + Json.S(r, "mission"), F, DARK_TEAL); lbl_mission.Location = new Point(12, 48); lbl_mission.MaximumSize = new Size(1120, 0);
                 var day = Json.A(Json.G(r, "day"));
                 // Each day item becomes its own bullet line; TrimEnd drops the trailing newline.
                 string dayStr = ""; if (day != null) foreach (object x in day) dayStr += "· " + Convert.ToString(x) + "\n";
@@ -77,7 +77,7 @@ namespace PriteTor
                 var o = Json.D(io);
                 var gb = new GroupBox { Text = Json.I(o, "n") + ". " + Json.S(o, "text"), Font = FB, Width = 1150, Height = 130, Margin = new Padding(0, 0, 0, 8) };
                 var p1 = Lab("大白话：" + Json.S(o, "plain"), F, Color.Black); p1.Location = new Point(12, 24); p1.MaximumSize = new Size(1120, 0);
-                var p2 = Lab("对 CRA 意味着：" + Json.S(o, "cra"), FS, Color.FromArgb(11, 79, 74)); p2.Location = new Point(12, 62); p2.MaximumSize = new Size(1120, 0);
+                var p2 = Lab("对 CRA 意味着：" + Json.S(o, "cra"), FS, DARK_TEAL); p2.Location = new Point(12, 62); p2.MaximumSize = new Size(1120, 0);
                 var p3 = Lab("对 CRC 意味着：" + Json.S(o, "crc"), FS, Color.FromArgb(29, 78, 216)); p3.Location = new Point(12, 88); p3.MaximumSize = new Size(1120, 0);
                 gb.Controls.Add(p1); gb.Controls.Add(p2); gb.Controls.Add(p3);
                 flow3.Controls.Add(gb);
@@ -168,7 +168,7 @@ namespace PriteTor
                 // same order, so it always indexes a valid phase.
                 var o = Json.D(phases[idx]);
                 detail.Controls.Add(Lab(Json.I(o, "n") + ". " + Json.S(o, "title") + "  ——  " + Json.S(o, "subtitle"), FH, Color.Black));
-                detail.Controls.Add(Lab("时段：" + Json.S(o, "timeline") + "    （目标）" + Json.S(o, "goal"), F, Color.FromArgb(11, 79, 74)));
+                detail.Controls.Add(Lab("时段：" + Json.S(o, "timeline") + "    （目标）" + Json.S(o, "goal"), F, DARK_TEAL));
                 var dgv = Dgv("步骤", "负责", "做什么", "产出");
                 // The grid grows by 22 pixels per flow step on top of a 140 base, capped at 260.
                 // For example, 3 steps give 206 and 6 steps give 272, which is capped to 260, so
@@ -188,7 +188,7 @@ namespace PriteTor
                 var crcD = Json.A(Json.G(o, "crcDuties"));
                 string crcS = "无"; if (crcD != null) { crcS = ""; foreach (object x in crcD) crcS += "· " + Convert.ToString(x) + "\n"; }
                 var gb = new GroupBox { Text = "职责分工", Font = FB, Width = 880, Height = 130 };
-                var la = Lab("CRA：" + craS.TrimEnd(), F, Color.FromArgb(11, 79, 74)); la.Location = new Point(12, 26); la.MaximumSize = new Size(850, 0);
+                var la = Lab("CRA：" + craS.TrimEnd(), F, DARK_TEAL); la.Location = new Point(12, 26); la.MaximumSize = new Size(850, 0);
                 var lc2 = Lab("CRC：" + crcS.TrimEnd(), F, Color.FromArgb(29, 78, 216)); lc2.Location = new Point(12, 74); lc2.MaximumSize = new Size(850, 0);
                 gb.Controls.Add(la); gb.Controls.Add(lc2);
                 detail.Controls.Add(gb);
@@ -260,7 +260,7 @@ namespace PriteTor
                 var t = Json.D(o);
                 detail.Controls.Add(Lab(Json.S(t, "title") + "   " + Json.S(t, "en"), FH, Color.Black));
                 detail.Controls.Add(Lab("阶段：" + Json.S(t, "stage"), FS, MUT));
-                detail.Controls.Add(Lab("为什么做（理念）：" + Json.S(t, "why"), F, Color.FromArgb(11, 79, 74)));
+                detail.Controls.Add(Lab("为什么做（理念）：" + Json.S(t, "why"), F, DARK_TEAL));
                 detail.Controls.Add(Lab("何时做：" + Json.S(t, "when"), F, Color.Black));
                 // 「怎么做」：每行一条编号步骤
                 var how = Json.A(Json.G(t, "how"));
@@ -269,7 +269,7 @@ namespace PriteTor
                 detail.Controls.Add(Lab("怎么做：\n" + howS.TrimEnd(), F, Color.Black));
                 var pts = Json.A(Json.G(t, "points"));
                 string ptS = ""; if (pts != null) foreach (object x in pts) ptS += "⭐ " + Convert.ToString(x) + "\n";
-                detail.Controls.Add(Lab("要点：\n" + ptS.TrimEnd(), F, Color.FromArgb(11, 79, 74)));
+                detail.Controls.Add(Lab("要点：\n" + ptS.TrimEnd(), F, DARK_TEAL));
                 var muts = Json.A(Json.G(t, "mistakes"));
                 string mutS = ""; if (muts != null) { mutS = ""; foreach (object x in muts) mutS += "⚠ " + Convert.ToString(x) + "\n"; }
                 detail.Controls.Add(Lab("红线/常见错误：\n" + mutS.TrimEnd(), F, Color.FromArgb(150, 63, 3)));

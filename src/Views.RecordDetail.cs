@@ -33,7 +33,7 @@ namespace PriteTor
             card.Controls.Add(Lab(Json.S(rec, "recordKey") + "  " + Json.S(rec, "processName") + (Json.B(rec, "demo") ? "（演示记录）" : ""),
                 new Font("Microsoft YaHei UI", 14f, FontStyle.Bold), Color.Black));
             var author = Json.D(Json.G(rec, "author"));
-            card.Controls.Add(Lab("状态：" + Json.S(rec, "status") + " · 提出：" + Json.S(author, "name") + "（" + Json.S(author, "role") + "） · 期限：" + Json.S(rec, "dueDate") + " · 标题：" + Json.S(rec, "title"), F, MUT2));
+            card.Controls.Add(Lab("状态：" + Json.S(rec, "status") + " · 提出：" + Json.S(author, "name") + "（" + Json.S(author, "role") + "） · 期限：" + Json.S(rec, "dueDate") + " · 标题：" + Json.S(rec, "title"), F, MUT));
             var data = Json.D(Json.G(rec, "data"));
             var record = Json.D(Json.G(data, "record"));
             if (record != null)
@@ -42,7 +42,7 @@ namespace PriteTor
                 // The summary lists every record field except title, summary and empty values,
                 // since title is already shown in the status line.
                 foreach (var kv in record) { if (kv.Key == "title" || kv.Key == "summary" || kv.Value == null || Convert.ToString(kv.Value).Length == 0) continue; summary += kv.Key + "：" + Convert.ToString(kv.Value) + "  "; }
-                if (summary.Length > 0) card.Controls.Add(Lab(summary.Trim(), FS, MUT2));
+                if (summary.Length > 0) card.Controls.Add(Lab(summary.Trim(), FS, MUT));
             }
 
             // 进度表
@@ -251,7 +251,7 @@ namespace PriteTor
             // top controls after it, so the list ends up above the note and the info fills the
             // rest.
             dlg.Controls.Add(info);
-            dlg.Controls.Add(new Label { Text = "每次变更（创建/推进/取消）都会沉淀完整快照；点击版本可查看当时状态。", Dock = DockStyle.Top, Font = FS, ForeColor = MUT2, AutoSize = false, Height = 24 });
+            dlg.Controls.Add(new Label { Text = "每次变更（创建/推进/取消）都会沉淀完整快照；点击版本可查看当时状态。", Dock = DockStyle.Top, Font = FS, ForeColor = MUT, AutoSize = false, Height = 24 });
             dlg.Controls.Add(list);
             Safe.Fetch(() => { return h.Api.Get("/api/records/" + key + "/versions"); }, o =>
             {

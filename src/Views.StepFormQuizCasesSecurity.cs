@@ -25,7 +25,7 @@ namespace PriteTor
 
             var box = new GroupBox { Text = "▶ 当前步骤：" + Json.S(step, "name") + (Json.S(step, "type") == "signature" ? "（✍️ 双要素签名）" : ""),
                 Font = FB, Width = 1000, Height = 60, Margin = new Padding(0, 8, 0, 0) };
-            var guide = Lab("💡 " + Json.S(step, "guidance"), FS, TEAL2);
+            var guide = Lab("💡 " + Json.S(step, "guidance"), FS, DARK_TEAL);
             guide.Location = new Point(12, 24); guide.MaximumSize = new Size(960, 0);
             box.Controls.Add(guide);
             box.Height = 46 + guide.Height;
@@ -102,7 +102,7 @@ namespace PriteTor
             if (Json.S(step, "type") == "signature")
             {
                 sigBox = new GroupBox { Text = "✍️ 电子签名（两个独立要素 · 21 CFR 11.200(a)(1)(i)）", Font = FB, Width = 1000, Height = 200 };
-                sigBox.Controls.Add(Lab("要素 A：标识码+口令（重新输入，不复用会话）；要素 B：一次性验证码（120 秒、单次、按人）。", FS, MUT2).At(12, 24));
+                sigBox.Controls.Add(Lab("要素 A：标识码+口令（重新输入，不复用会话）；要素 B：一次性验证码（120 秒、单次、按人）。", FS, MUT).At(12, 24));
                 sigBox.Controls.Add(Lab("用户名（重新输入）：", FS, Color.Black).At(12, 52));
                 sigBox.Controls.Add(new Label { Text = "口令：", Location = new Point(12, 82), AutoSize = true, Font = FS });
                 // The user name is prefilled but can be edited and is sent as typed. The password
@@ -123,7 +123,7 @@ namespace PriteTor
                 sigBox.Controls.Add(sigUser); sigBox.Controls.Add(sigPw); sigBox.Controls.Add(getN);
                 sigBox.Controls.Add(sigNonce);
                 sigBox.Controls.Add(Lab("一次性验证码：", FS, Color.Black).At(12, 112));
-                nonceShow = new Label { Text = "", Location = new Point(360, 112), AutoSize = true, Font = FS, ForeColor = BLUE2 };
+                nonceShow = new Label { Text = "", Location = new Point(360, 112), AutoSize = true, Font = FS, ForeColor = BLUE };
                 sigBox.Controls.Add(nonceShow);
                 sigBox.Controls.Add(Lab("签署说明（≥3 字）：", FS, Color.Black).At(12, 142));
                 sigReason = new TextBox { Location = new Point(150, 138), Width = 400, Font = F };
@@ -204,7 +204,7 @@ namespace PriteTor
                 ClearDisposing(flow);
                 flow.Controls.Add(Lab("场景练习（" + qs.Count + " 题 · 选完立即看解析 · 成绩计入本账号）", FH, Color.Black));
                 // On the finish screen idx equals qs.Count, so the line stays at the last question.
-                prog = Lab("第 " + Math.Min(idx + 1, qs.Count) + " / " + qs.Count + " 题 · 已答对 " + right, F, MUT2);
+                prog = Lab("第 " + Math.Min(idx + 1, qs.Count) + " / " + qs.Count + " 题 · 已答对 " + right, F, MUT);
                 flow.Controls.Add(prog);
                 if (idx >= qs.Count)
                 {
@@ -294,7 +294,7 @@ namespace PriteTor
                 var hd = Json.A(Json.G(c, "handling"));
                 string hl = "";
                 if (hd != null) { int i = 1; foreach (object x in hd) { hl += (i++) + ". " + Convert.ToString(x) + "\n"; } }
-                detail.Controls.Add(Lab("处理：\n" + hl.TrimEnd(), F, Color.FromArgb(11, 79, 74)));
+                detail.Controls.Add(Lab("处理：\n" + hl.TrimEnd(), F, DARK_TEAL));
                 detail.Controls.Add(Lab("💡 教训：" + Json.S(c, "lesson"), F, Color.FromArgb(76, 29, 149)));
             };
             lb.SelectedIndexChanged += (s, e) =>
@@ -316,12 +316,12 @@ namespace PriteTor
             var me = new TabPage("我的账号");
             var flow = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new Padding(0) };
             me.Controls.Add(flow);
-            flow.Controls.Add(Lab("账号：" + h.UserName + " · 姓名：" + Json.S(h.Me, "fullName") + " · 角色：" + RoleLabel(h, h.Role) + (Json.B(h.Me, "isDemo") ? "（演示账号）" : ""), new Font("Microsoft YaHei UI", 13f, FontStyle.Bold), Color.Black));
+            flow.Controls.Add(Lab("账号：" + h.UserName + " · 姓名：" + Json.S(h.Me, "fullName") + " · 角色：" + RoleLabel(h, h.Role) + (Json.B(h.Me, "isDemo") ? "（演示账号）" : ""), FH, Color.Black));
             // "No" is also shown when the flag is missing from h.Me.
-            flow.Controls.Add(Lab("上次登录：" + Json.S(h.Me, "lastLoginAt") + " · 临时口令待修改：" + (Json.B(h.Me, "mustChangePassword") ? "是" : "否"), FS, MUT2));
+            flow.Controls.Add(Lab("上次登录：" + Json.S(h.Me, "lastLoginAt") + " · 临时口令待修改：" + (Json.B(h.Me, "mustChangePassword") ? "是" : "否"), FS, MUT));
             var pms = Json.A(Json.G(h.Me, "permissions"));
             string pl = ""; if (pms != null) foreach (object x in pms) pl += "  " + Convert.ToString(x);
-            flow.Controls.Add(Lab("权限：" + pl.Trim(), FS, MUT2));
+            flow.Controls.Add(Lab("权限：" + pl.Trim(), FS, MUT));
             // 改口令
             var chg = new GroupBox { Text = "修改我的口令", Font = FB, Width = 560, Height = 150 };
             flow.Controls.Add(chg);
@@ -373,7 +373,7 @@ namespace PriteTor
                 AddRow(dgv, rowV);
             }
             pf.Controls.Add(dgv);
-            pf.Controls.Add(Lab("系统管理员持全部权限，但工作流步骤的角色门不含 admin——不能作为 GxP 记录的唯一签署人。", FS, MUT2));
+            pf.Controls.Add(Lab("系统管理员持全部权限，但工作流步骤的角色门不含 admin——不能作为 GxP 记录的唯一签署人。", FS, MUT));
             tabs.TabPages.Add(perms);
             // The user-admin tab is added only for admin; the audit tab is added for admin and qa.
             if (h.Role == "admin") tabs.TabPages.Add(AdminUsersTab(h));

@@ -297,7 +297,7 @@ namespace PriteTor
                         return;
                     }
                     flow.Controls.Add(Lab(Json.S(form, "title"), FB, Color.Black));
-                    flow.Controls.Add(Lab(Json.S(form, "intro"), FS, MUT2));
+                    flow.Controls.Add(Lab(Json.S(form, "intro"), FS, MUT));
                     var fieldDefs = Json.A(Json.G(form, "fields"));
                     // fieldDefs is not checked for null, unlike the forms array above, so a form
                     // definition without "fields" reaches the foreach with a null value.
@@ -337,7 +337,7 @@ namespace PriteTor
                         inputs[key] = input;
                         flow.Controls.Add(input);
                         if (hint != null && hint.Length > 0)
-                            flow.Controls.Add(Lab("　· " + hint, FS, MUT2));
+                            flow.Controls.Add(Lab("　· " + hint, FS, MUT));
                     }
                     flow.Controls.Add(err);
                     var save = Btn("保存（服务端执行逻辑核查）", null, true);

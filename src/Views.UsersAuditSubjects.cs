@@ -75,7 +75,7 @@ namespace PriteTor {
             d.Controls.Add(unameT); d.Controls.Add(fullT); d.Controls.Add(roleC); d.Controls.Add(deptT); d.Controls.Add(pwT);
             var err = new Label { Location = new Point(16, 180), Width = 420, Font = FS, ForeColor = Color.FromArgb(185, 28, 28) };
             d.Controls.Add(err);
-            var ok = new Button { Text = "创建", Location = new Point(240, 210), Width = 100, Font = FB, BackColor = BLUE2, ForeColor = Color.White, FlatStyle = FlatStyle.Flat };
+            var ok = new Button { Text = "创建", Location = new Point(240, 210), Width = 100, Font = FB, BackColor = BLUE, ForeColor = Color.White, FlatStyle = FlatStyle.Flat };
             var cancel = new Button { Text = "取消", Location = new Point(350, 210), Width = 90 };
             d.Controls.Add(ok); d.Controls.Add(cancel);
             ok.Click += delegate {
@@ -159,7 +159,7 @@ namespace PriteTor {
             // The detail buttons call loadDetail() and then reload() after a change.
             loadDetail = delegate() {
                 ClearDisposing(detail);
-                if (currentSubject == null) { detail.Controls.Add(Lab("← 在上表中选择一位受试者以查看访视计划与 eCRF 数据。", FS, MUT2)); return; }
+                if (currentSubject == null) { detail.Controls.Add(Lab("← 在上表中选择一位受试者以查看访视计划与 eCRF 数据。", FS, MUT)); return; }
                 Safe.Fetch(delegate { return h.Api.Get("/api/subjects/" + currentSubject); }, delegate(object o) {
                     var s = Json.D(o);
                     // A response that is not a JSON object leaves the detail panel empty, because
@@ -171,7 +171,7 @@ namespace PriteTor {
                     Label l1 = Lab(line, F, Color.Black);
                     l1.Location = new Point(12, 26);
                     l1.MaximumSize = new Size(1130, 0);
-                    Label l2 = Lab("备注：" + (Json.S(s, "note") == "" ? "—" : Json.S(s, "note")), FS, MUT2);
+                    Label l2 = Lab("备注：" + (Json.S(s, "note") == "" ? "—" : Json.S(s, "note")), FS, MUT);
                     l2.Location = new Point(12, 52);
                     l2.MaximumSize = new Size(1130, 0);
                     var actBar = new FlowLayoutPanel { Location = new Point(10, 74), Width = 1130, Height = 30, WrapContents = false };
@@ -193,7 +193,7 @@ namespace PriteTor {
                         AddRow(vgrid, Json.S(vd, "name"), Json.S(vd, "plannedDate"), Json.S(vd, "actualDate"), Json.S(vd, "window"), StatusCn(Json.S(vd, "status")), Json.S(vd, "formId") == "" || Json.D(Json.G(vd, "data")) == null ? "—" : "已录入", Json.S(vd, "by"));
                     }
                     detail.Controls.Add(vgrid);
-                    detail.Controls.Add(Lab("双击行 → 录入/修改 eCRF 数据（服务端执行逻辑核查：必填、范围、跨字段矛盾）。", FS, MUT2));
+                    detail.Controls.Add(Lab("双击行 → 录入/修改 eCRF 数据（服务端执行逻辑核查：必填、范围、跨字段矛盾）。", FS, MUT));
                     // 单元格双击 → eCRF
                     var varr2 = Json.A(Json.G(s, "visits"));
                     // The key is the row index, not a subject number. It maps each vgrid row to
@@ -264,7 +264,7 @@ namespace PriteTor {
             if (h.Role == "admin") bar.Controls.Add(seedBtn);
             bar.Controls.Add(filter); bar.Controls.Add(search); bar.Controls.Add(refreshBtn);
 
-            var desens = Lab("伪匿名原则：只用「中心 + 受试者编号」标识，不采集姓名/身份证/联系方式。该编号与受试者身份识别码的对应表应保存在研究中心，不进数据库。", FS, MUT2).AsDockTop();
+            var desens = Lab("伪匿名原则：只用「中心 + 受试者编号」标识，不采集姓名/身份证/联系方式。该编号与受试者身份识别码的对应表应保存在研究中心，不进数据库。", FS, MUT).AsDockTop();
             desens.Padding = new Padding(0, 6, 0, 6);
 
             // Docked controls are laid out in reverse order of adding. The bar is added last so it
