@@ -444,8 +444,8 @@ namespace PriteTor
                     dg.Width = 900; dg.Height = Math.Min(60 + rows.Count * 30, 460);
                     foreach (object ro in rows)
                     {
-                        IDictionary<string, object> editem = Json.D(ro);
-                        AddRow(dg, new string[] { Json.S(editem, "item"), Json.S(editem, "usual"), Json.S(editem, "basis"), Json.S(editem, "role") });
+                        IDictionary<string, object> entry = Json.D(ro);
+                        AddRow(dg, new string[] { Json.S(entry, "item"), Json.S(entry, "usual"), Json.S(entry, "basis"), Json.S(entry, "role") });
                     }
                     detail.Controls.Add(dg);
                     detail.Controls.Add(Lab(Json.S(regs, "disclaimer"), FS, MUT));

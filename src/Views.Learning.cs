@@ -30,14 +30,14 @@ namespace PriteTor
                 // The group boxes have a fixed 190 height while labels below have MaximumSize
                 // width only and grow vertically, so long text can run past the box bottom.
                 var gb = new GroupBox { Text = Json.S(r, "title") + "（" + Json.S(r, "en") + "）", Font = FB, Width = 1150, Height = 190, Margin = new Padding(0, 0, 0, 8) };
-                var lbl_employer = Lab("受雇：" + Json.S(r, "employer"), F, Color.Black); lbl_employer.Location = new Point(12, 24);
-                var lbl_mission = Lab("使命：" + Json.S(r, "mission"), F, DARK_TEAL); lbl_mission.Location = new Point(12, 48); lbl_mission.MaximumSize = new Size(1120, 0);
+                var employerLab = Lab("受雇：" + Json.S(r, "employer"), F, Color.Black); employerLab.Location = new Point(12, 24);
+                var missionLab = Lab("使命：" + Json.S(r, "mission"), F, DARK_TEAL); missionLab.Location = new Point(12, 48); missionLab.MaximumSize = new Size(1120, 0);
                 var day = Json.A(Json.G(r, "day"));
                 // Each day item becomes its own bullet line; TrimEnd drops the trailing newline.
                 string dayStr = ""; if (day != null) foreach (object x in day) dayStr += "· " + Convert.ToString(x) + "\n";
-                var lbl_day = Lab("一天：" + dayStr.TrimEnd(), F, Color.Black); lbl_day.Location = new Point(12, 74); lbl_day.MaximumSize = new Size(1120, 0);
-                var lbl_auth = Lab("边界：" + Json.S(r, "authority"), FS, MUT); lbl_auth.Location = new Point(12, 130); lbl_auth.MaximumSize = new Size(1120, 0);
-                gb.Controls.Add(lbl_employer); gb.Controls.Add(lbl_mission); gb.Controls.Add(lbl_day); gb.Controls.Add(lbl_auth);
+                var dayLab = Lab("一天：" + dayStr.TrimEnd(), F, Color.Black); dayLab.Location = new Point(12, 74); dayLab.MaximumSize = new Size(1120, 0);
+                var authorityLab = Lab("边界：" + Json.S(r, "authority"), FS, MUT); authorityLab.Location = new Point(12, 130); authorityLab.MaximumSize = new Size(1120, 0);
+                gb.Controls.Add(employerLab); gb.Controls.Add(missionLab); gb.Controls.Add(dayLab); gb.Controls.Add(authorityLab);
                 flow.Controls.Add(gb);
             }
             tabs.TabPages.Add(t1);
@@ -188,9 +188,9 @@ namespace PriteTor
                 var crcD = Json.A(Json.G(o, "crcDuties"));
                 string crcS = "无"; if (crcD != null) { crcS = ""; foreach (object x in crcD) crcS += "· " + Convert.ToString(x) + "\n"; }
                 var gb = new GroupBox { Text = "职责分工", Font = FB, Width = 880, Height = 130 };
-                var la = Lab("CRA：" + craS.TrimEnd(), F, DARK_TEAL); la.Location = new Point(12, 26); la.MaximumSize = new Size(850, 0);
-                var lc2 = Lab("CRC：" + crcS.TrimEnd(), F, Color.FromArgb(29, 78, 216)); lc2.Location = new Point(12, 74); lc2.MaximumSize = new Size(850, 0);
-                gb.Controls.Add(la); gb.Controls.Add(lc2);
+                var craLab = Lab("CRA：" + craS.TrimEnd(), F, DARK_TEAL); craLab.Location = new Point(12, 26); craLab.MaximumSize = new Size(850, 0);
+                var crcLab = Lab("CRC：" + crcS.TrimEnd(), F, Color.FromArgb(29, 78, 216)); crcLab.Location = new Point(12, 74); crcLab.MaximumSize = new Size(850, 0);
+                gb.Controls.Add(craLab); gb.Controls.Add(crcLab);
                 detail.Controls.Add(gb);
                 var deli = Json.A(Json.G(o, "deliverables"));
                 // Deliverables and references sit inline in brackets separated by two spaces; Trim
@@ -270,9 +270,9 @@ namespace PriteTor
                 var pts = Json.A(Json.G(t, "points"));
                 string ptS = ""; if (pts != null) foreach (object x in pts) ptS += "⭐ " + Convert.ToString(x) + "\n";
                 detail.Controls.Add(Lab("要点：\n" + ptS.TrimEnd(), F, DARK_TEAL));
-                var muts = Json.A(Json.G(t, "mistakes"));
-                string mutS = ""; if (muts != null) { mutS = ""; foreach (object x in muts) mutS += "⚠ " + Convert.ToString(x) + "\n"; }
-                detail.Controls.Add(Lab("红线/常见错误：\n" + mutS.TrimEnd(), F, Color.FromArgb(150, 63, 3)));
+                var mistakes = Json.A(Json.G(t, "mistakes"));
+                string mistakeS = ""; if (mistakes != null) { mistakeS = ""; foreach (object x in mistakes) mistakeS += "⚠ " + Convert.ToString(x) + "\n"; }
+                detail.Controls.Add(Lab("红线/常见错误：\n" + mistakeS.TrimEnd(), F, Color.FromArgb(150, 63, 3)));
                 // 配套清单（id 串）→ 中文名
                 var mt = Json.A(Json.G(t, "tools"));
                 if (mt != null && mt.Count > 0)

@@ -172,9 +172,9 @@ namespace PriteTor
                 string dl = SaeDeadlineText(rec, out bool overdue);
                 if (dl.Length > 0)
                 {
-                    var dlg = Lab(dl, F, overdue ? Color.Firebrick : Color.FromArgb(22, 101, 52));
-                    dlg.Padding = new Padding(0, 4, 0, 4);
-                    card.Controls.Add(dlg);
+                    var deadlineLab = Lab(dl, F, overdue ? Color.Firebrick : Color.FromArgb(22, 101, 52));
+                    deadlineLab.Padding = new Padding(0, 4, 0, 4);
+                    card.Controls.Add(deadlineLab);
                 }
             }
 

@@ -334,7 +334,7 @@ namespace PriteTor
             chg.Controls.Add(Lab("重复新口令", FS, Color.Black).At(12, 86));
             var n2 = new TextBox { Location = new Point(120, 82), Width = 200, UseSystemPasswordChar = true, Font = F };
             chg.Controls.Add(n2);
-            var cb = Btn("修改口令", (s, e) =>
+            var changeBtn = Btn("修改口令", (s, e) =>
             {
                 // Only the match of the two entries is checked here; the length and
                 // character-class rule on the label is left to the server.
@@ -343,20 +343,20 @@ namespace PriteTor
                     _ => { MessageBox.Show("口令已修改。", "PriteTor", MessageBoxButtons.OK, MessageBoxIcon.Information); oldP.Text = n1.Text = n2.Text = ""; },
                     msg => MessageBox.Show(msg, "PriteTor", MessageBoxButtons.OK, MessageBoxIcon.Warning));
             }, true);
-            cb.Location = new Point(340, 110);
-            chg.Controls.Add(cb);
+            changeBtn.Location = new Point(340, 110);
+            chg.Controls.Add(changeBtn);
             tabs.TabPages.Add(me);
             // 权限矩阵
-            var perms = new TabPage("权限矩阵");
+            var matrixTab = new TabPage("权限矩阵");
             var pf = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true };
-            perms.Controls.Add(pf);
+            matrixTab.Controls.Add(pf);
             var roles = Json.D(Json.G(h.Meta, "roles"));
-            var perms2 = Json.A(Json.G(h.Meta, "permissions"));
+            var permKeys = Json.A(Json.G(h.Meta, "permissions"));
             var dgv = Dgv(new[] { "权限", "CRA", "CRC", "研究者", "QA", "管理员" });
             // The grid grows 22 px per permission and is capped at 480. Example: 12 permissions
             // give 60 + 264 = 324.
-            dgv.Width = 900; dgv.Height = Math.Min(60 + perms2.Count * 22, 480);
-            foreach (object p2 in perms2)
+            dgv.Width = 900; dgv.Height = Math.Min(60 + permKeys.Count * 22, 480);
+            foreach (object p2 in permKeys)
             {
                 string pk = Convert.ToString(p2);
                 var rowV = new[] { pk, "", "", "", "", "" };
@@ -374,7 +374,7 @@ namespace PriteTor
             }
             pf.Controls.Add(dgv);
             pf.Controls.Add(Lab("系统管理员持全部权限，但工作流步骤的角色门不含 admin——不能作为 GxP 记录的唯一签署人。", FS, MUT));
-            tabs.TabPages.Add(perms);
+            tabs.TabPages.Add(matrixTab);
             // The user-admin tab is added only for admin; the audit tab is added for admin and qa.
             if (h.Role == "admin") tabs.TabPages.Add(AdminUsersTab(h));
             if (h.Role == "admin" || h.Role == "qa") tabs.TabPages.Add(AuditTab(h));

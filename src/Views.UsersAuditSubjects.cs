@@ -196,20 +196,19 @@ namespace PriteTor {
                     detail.Controls.Add(Lab("双击行 → 录入/修改 eCRF 数据（服务端执行逻辑核查：必填、范围、跨字段矛盾）。", FS, MUT));
                     // 单元格双击 → eCRF
                     var varr2 = Json.A(Json.G(s, "visits"));
-                    // The key is the row index, not a subject number. It maps each vgrid row to
-                    // its visit dictionary in the order the rows were added. That matches because
-                    // both loops walk the same "visits" array in the same order and the grid does
-                    // not sort.
-                    var subjectsByNo = new Dictionary<int, IDictionary<string, object>>();
+                    // Maps each vgrid row to its visit dictionary in the order the rows were added.
+                    // That matches because both loops walk the same "visits" array in the same order
+                    // and the grid does not sort.
+                    var visitsByRow = new Dictionary<int, IDictionary<string, object>>();
                     int ii = 0;
                     // Fills the map in the same order AddRow used above, so key 0 is the first
                     // visit row, key 1 the second, and so on.
-                    if (varr2 != null) foreach (var v in varr2) { subjectsByNo[ii++] = Json.D(v); }
+                    if (varr2 != null) foreach (var v in varr2) { visitsByRow[ii++] = Json.D(v); }
                     vgrid.CellDoubleClick += delegate(object sender, DataGridViewCellEventArgs e) {
                         if (e.RowIndex < 0) return;
                         IDictionary<string, object> vd;
                         // Ignores a double-click on a row that has no visit behind it.
-                        if (!subjectsByNo.TryGetValue(e.RowIndex, out vd)) return;
+                        if (!visitsByRow.TryGetValue(e.RowIndex, out vd)) return;
                         EcrfDialog(h, Json.S(s, "id"), vd, delegate { loadDetail(); reload(); });
                     };
                 }, delegate(string msg) { detail.Controls.Add(Lab("加载失败：" + msg, F, Color.Firebrick)); });

@@ -526,25 +526,25 @@ namespace PriteTor
             AddStat(stats, "可执行工作流", wfN + " 条");
 
             // 学习路线：从「为什么」起步
-            GroupBox rs = new GroupBox();
-            rs.Text = "学习路线"; rs.Font = FB; rs.Width = 1180; rs.Height = 54;
-            f.Controls.Add(rs);
+            GroupBox routeBox = new GroupBox();
+            routeBox.Text = "学习路线"; routeBox.Font = FB; routeBox.Width = 1180; routeBox.Height = 54;
+            f.Controls.Add(routeBox);
             Button lp1 = Btn("① 理念课堂（为什么）", delegate { h.Nav("learn"); }, false);
-            lp1.Location = new Point(12, 20); rs.Controls.Add(lp1);
+            lp1.Location = new Point(12, 20); routeBox.Controls.Add(lp1);
             Button lp2 = Btn("② 试验生命周期（全局）", delegate { h.Nav("lifecycle"); }, false);
-            lp2.Location = new Point(170, 20); rs.Controls.Add(lp2);
+            lp2.Location = new Point(170, 20); routeBox.Controls.Add(lp2);
             Button lp3 = Btn("③ 岗位手册 · 核查清单 · 工作流（动手）", delegate { h.Nav("workflow"); }, false);
-            lp3.Location = new Point(330, 20); rs.Controls.Add(lp3);
-            string ronb = "· 先读「理念课堂」建立认知 → 用「场景练习」检验 → 用「案例学习」复盘。";
+            lp3.Location = new Point(330, 20); routeBox.Controls.Add(lp3);
+            string todayTip = "· 先读「理念课堂」建立认知 → 用「场景练习」检验 → 用「案例学习」复盘。";
             // The default study hint stays for every role not listed here.
-            if (h.Role == "cra") ronb = "一句话：CRA 的价值 = 亲眼核对 + 问题闭环。\n准备监查访视 → CRA 手册；现场核查 → 核查清单·SDV；访视后 → 工作流执行·监查访视闭环 + 文件模板·随访信。";
-            else if (h.Role == "crc") ronb = "一句话：CRC 的价值 = 安排到位 + 记录同步。\n有访视 → 核查清单·CRC 访视循环；录入前 → 核查清单·SDV 对照；SAE 线索 → 核查清单·SAE 报告；跟进上报 → 工作流执行·SAE 上报与跟踪。";
-            else if (h.Role == "qa") ronb = "一句话：QA 的价值 = 独立复核（提出人不能自己关闭）。\n今天：工作流执行 · 查看等关闭/放行的记录，用 demo_qa 登录执行 🔒 独立复核步骤；账号与权限 · 查看安全日志。";
-            GroupBox nx = new GroupBox();
-            nx.Text = "今日要点（角色：" + RoleLabel(h, h.Role) + "）"; nx.Font = FB; nx.Width = 1180; nx.Height = 120;
-            f.Controls.Add(nx);
-            Label nt = Lab(ronb, F, Color.FromArgb(51, 69, 90));
-            nt.Location = new Point(12, 24); nx.Controls.Add(nt);
+            if (h.Role == "cra") todayTip = "一句话：CRA 的价值 = 亲眼核对 + 问题闭环。\n准备监查访视 → CRA 手册；现场核查 → 核查清单·SDV；访视后 → 工作流执行·监查访视闭环 + 文件模板·随访信。";
+            else if (h.Role == "crc") todayTip = "一句话：CRC 的价值 = 安排到位 + 记录同步。\n有访视 → 核查清单·CRC 访视循环；录入前 → 核查清单·SDV 对照；SAE 线索 → 核查清单·SAE 报告；跟进上报 → 工作流执行·SAE 上报与跟踪。";
+            else if (h.Role == "qa") todayTip = "一句话：QA 的价值 = 独立复核（提出人不能自己关闭）。\n今天：工作流执行 · 查看等关闭/放行的记录，用 demo_qa 登录执行 🔒 独立复核步骤；账号与权限 · 查看安全日志。";
+            GroupBox todayBox = new GroupBox();
+            todayBox.Text = "今日要点（角色：" + RoleLabel(h, h.Role) + "）"; todayBox.Font = FB; todayBox.Width = 1180; todayBox.Height = 120;
+            f.Controls.Add(todayBox);
+            Label todayText = Lab(todayTip, F, Color.FromArgb(51, 69, 90));
+            todayText.Location = new Point(12, 24); todayBox.Controls.Add(todayText);
 
             IDictionary<string, object> concepts = Json.D(Json.G(h.Content, "concepts"));
             f.Controls.Add(Lab("免责声明：" + Json.S(concepts, "regDisclaimer"), FS, MUT));
