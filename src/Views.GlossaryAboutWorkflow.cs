@@ -95,8 +95,7 @@ namespace PriteTor
             var libTab = new TabPage("流程库");
             var lib = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new Padding(0) };
             libTab.Controls.Add(lib);
-            object wfsObj = Json.G(Json.D(Json.G(h.Content, "workflows")), "workflows");
-            ArrayList wfs = Json.A(wfsObj);
+            ArrayList wfs = Json.A(Json.G(Json.D(Json.G(h.Content, "workflows")), "workflows"));
 
             foreach (object wfo in wfs)
             {
@@ -194,19 +193,16 @@ namespace PriteTor
                 grid.Rows.Clear();
                 var d = Json.D(o);
                 var recs = Json.A(Json.G(d, "records"));
-                var types = Json.A(Json.G(d, "types"));
                 if (recs == null) return;  // no data; stay silent
                 foreach (object ro in recs)
                 {
                     var r = Json.D(ro);
-                    string process = Json.S(r, "processName");
                     // Progress is shown as the current step index over the step count, e.g.
                     // stepIndex 3 and stepCount 8 give "3/8 步".
                     string prog = Json.I(r, "stepIndex") + "/" + Json.I(r, "stepCount") + " 步";
-                    string date = Json.S(r, "dueDate");
                     // The author's display name comes from the nested "author" object.
                     string author = Json.S(Json.D(Json.G(r, "author")), "name");
-                    AddRow(grid, new[] { Json.S(r, "recordKey"), process, Json.S(r, "title"), Json.S(r, "status"), prog, Json.S(r, "criticality"), date, author });
+                    AddRow(grid, new[] { Json.S(r, "recordKey"), Json.S(r, "processName"), Json.S(r, "title"), Json.S(r, "status"), prog, Json.S(r, "criticality"), Json.S(r, "dueDate"), author });
                 }
             }, delegate(string err) { h.Status("记录加载失败：" + err); });
         }
@@ -237,13 +233,11 @@ namespace PriteTor
                 }
                 else if (Json.S(fd, "type") == "textarea")
                 {
-                    var tb = new TextBox { Location = new Point(180, y), Width = 300, Multiline = true, Height = 44 };
-                    ctl = tb;
+                    ctl = new TextBox { Location = new Point(180, y), Width = 300, Multiline = true, Height = 44 };
                 }
                 else
                 {
-                    var tb = new TextBox { Location = new Point(180, y), Width = 300 };
-                    ctl = tb;
+                    ctl = new TextBox { Location = new Point(180, y), Width = 300 };
                 }
                 // Controls are keyed by the field's "key". A repeated key replaces the earlier
                 // control in this map.
@@ -265,7 +259,7 @@ namespace PriteTor
                 {
                     var fd = Json.D(f);
                     // A field with no mapped control is read as an empty string.
-                    string val = inputs.ContainsKey(Json.S(fd, "key")) ? Convert.ToString(inputs[Json.S(fd, "key")].Text) : "";
+                    string val = inputs.ContainsKey(Json.S(fd, "key")) ? inputs[Json.S(fd, "key")].Text : "";
                     // An empty required select stops the scan at once. An empty required text
                     // field only sets the flag and the loop goes on collecting values. Either way
                     // nothing is posted.

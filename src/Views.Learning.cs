@@ -195,13 +195,13 @@ namespace PriteTor
                 var deli = Json.A(Json.G(o, "deliverables"));
                 // Deliverables and references sit inline in brackets separated by two spaces; Trim
                 // removes the trailing gap.
-                string delivS = ""; if (deli != null) { delivS = ""; foreach (object x in deli) delivS += "[" + Convert.ToString(x) + "]  "; }
+                string delivS = ""; if (deli != null) foreach (object x in deli) delivS += "[" + Convert.ToString(x) + "]  ";
                 detail.Controls.Add(Lab("本阶段产出：" + delivS.Trim(), F, Color.Black));
                 var pit = Json.A(Json.G(o, "pitfalls"));
-                string pitS = ""; if (pit != null) { pitS = ""; foreach (object x in pit) pitS += "⚠ " + Convert.ToString(x) + "\n"; }
+                string pitS = ""; if (pit != null) foreach (object x in pit) pitS += "⚠ " + Convert.ToString(x) + "\n";
                 detail.Controls.Add(Lab("常见的坑：\n" + pitS.TrimEnd(), F, Color.FromArgb(150, 63, 3)));
                 var refs = Json.A(Json.G(o, "refs"));
-                string refS = ""; if (refs != null) { refS = ""; foreach (object x in refs) refS += "[" + Convert.ToString(x) + "]  "; }
+                string refS = ""; if (refs != null) foreach (object x in refs) refS += "[" + Convert.ToString(x) + "]  ";
                 detail.Controls.Add(Lab("法规依据：" + refS.Trim(), FS, MUT));
             };
             // The handler is attached only after SelectedIndex is set to 0, so that assignment
@@ -271,7 +271,7 @@ namespace PriteTor
                 string ptS = ""; if (pts != null) foreach (object x in pts) ptS += "⭐ " + Convert.ToString(x) + "\n";
                 detail.Controls.Add(Lab("要点：\n" + ptS.TrimEnd(), F, DARK_TEAL));
                 var mistakes = Json.A(Json.G(t, "mistakes"));
-                string mistakeS = ""; if (mistakes != null) { mistakeS = ""; foreach (object x in mistakes) mistakeS += "⚠ " + Convert.ToString(x) + "\n"; }
+                string mistakeS = ""; if (mistakes != null) foreach (object x in mistakes) mistakeS += "⚠ " + Convert.ToString(x) + "\n";
                 detail.Controls.Add(Lab("红线/常见错误：\n" + mistakeS.TrimEnd(), F, Color.FromArgb(150, 63, 3)));
                 // 配套清单（id 串）→ 中文名
                 var mt = Json.A(Json.G(t, "tools"));
@@ -300,7 +300,7 @@ namespace PriteTor
                 }
                 // 法规依据：数组
                 var rf = Json.A(Json.G(t, "refs"));
-                string rfS = ""; if (rf != null) { rfS = ""; foreach (object x in rf) rfS += "[" + Convert.ToString(x) + "]  "; }
+                string rfS = ""; if (rf != null) foreach (object x in rf) rfS += "[" + Convert.ToString(x) + "]  ";
                 detail.Controls.Add(Lab("法规依据：" + rfS.Trim(), FS, MUT));
             };
             lb.SelectedIndexChanged += (s, e) => { if (lb.SelectedItem != null) renderDetail(lb.SelectedItem); };

@@ -52,7 +52,6 @@ namespace PriteTor
                 lv.Columns.Add("步骤", 300); lv.Columns.Add("状态", 90); lv.Columns.Add("执行者", 120); lv.Columns.Add("签署", 180); lv.Columns.Add("→ 状态", 120);
                 var tmplSteps = Json.A(Json.G(def, "steps"));
                 var recSteps = Json.A(Json.G(rec, "steps"));
-                int currentIdx = (int)Json.I(rec, "stepIndex");
                 // Rows follow the template's steps, not the record's, so the table always lists
                 // the full workflow.
                 for (int i = 0; i < tmplSteps.Count; i++)
@@ -61,7 +60,7 @@ namespace PriteTor
                     // Progress comes only from the record's stepIndex, not from each step's own
                     // status. With stepIndex 2, rows 1–2 show complete, row 3 shows current and
                     // the rest pending.
-                    string sStatus = i < currentIdx ? "✓ 完成" : (i == currentIdx ? "▶ 当前" : "待执行");
+                    string sStatus = i < idx ? "✓ 完成" : (i == idx ? "▶ 当前" : "待执行");
                     string sActor = "";
                     string sSign = "";
                     // The record may hold fewer step entries than the template, or none. Rows beyond

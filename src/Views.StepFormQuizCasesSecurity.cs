@@ -151,7 +151,7 @@ namespace PriteTor
                     var fd = Json.D(f);
                     // Values are sent untrimmed, so a required field holding only spaces passes
                     // the required check.
-                    string v = inputs.ContainsKey(Json.S(fd, "key")) ? Convert.ToString(inputs[Json.S(fd, "key")].Text) : "";
+                    string v = inputs.ContainsKey(Json.S(fd, "key")) ? inputs[Json.S(fd, "key")].Text : "";
                     values[Json.S(fd, "key")] = v;
                     if (Json.B(fd, "required") && v.Length == 0) missing = true;
                 }

@@ -195,7 +195,6 @@ namespace PriteTor {
                     detail.Controls.Add(vgrid);
                     detail.Controls.Add(Lab("双击行 → 录入/修改 eCRF 数据（服务端执行逻辑核查：必填、范围、跨字段矛盾）。", FS, MUT));
                     // 单元格双击 → eCRF
-                    var varr2 = Json.A(Json.G(s, "visits"));
                     // Maps each vgrid row to its visit dictionary in the order the rows were added.
                     // That matches because both loops walk the same "visits" array in the same order
                     // and the grid does not sort.
@@ -203,7 +202,7 @@ namespace PriteTor {
                     int ii = 0;
                     // Fills the map in the same order AddRow used above, so key 0 is the first
                     // visit row, key 1 the second, and so on.
-                    if (varr2 != null) foreach (var v in varr2) { visitsByRow[ii++] = Json.D(v); }
+                    if (varr != null) foreach (var v in varr) { visitsByRow[ii++] = Json.D(v); }
                     vgrid.CellDoubleClick += delegate(object sender, DataGridViewCellEventArgs e) {
                         if (e.RowIndex < 0) return;
                         IDictionary<string, object> vd;

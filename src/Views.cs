@@ -294,11 +294,8 @@ namespace PriteTor
             brand.Text = "CR";
             brand.Font = new Font("Old English Text MT", 34f, FontStyle.Bold);
             brand.ForeColor = Color.FromArgb(244, 247, 250);
-            brand.BackColor = BLUE;
             brand.AutoSize = true; brand.Padding = new Padding(14, 6, 14, 10);
             brand.TextAlign = ContentAlignment.MiddleCenter;
-            // This overrides the BLUE set a few lines earlier, so the final brand background is
-            // the dark navy.
             brand.BackColor = Color.FromArgb(16, 34, 71);
             head.Controls.Add(brand);
             head.Controls.Add(new Label { Text = "PriteTor", Font = new Font("Microsoft YaHei UI", 20f, FontStyle.Bold), AutoSize = true });
