@@ -472,21 +472,21 @@ namespace PriteTor
                     }
                 report("demo records present", hasDemo, "records=" + (recs != null ? recs.Count : 0));
 
-                // P0 exports (CSV).
+                // Exports (CSV).
                 string csv = api.RawGet("/api/export/records.csv");
                 long csvRows = recs != null ? recs.Count : 0;
                 // With a nonzero record count the CSV must contain "-20", which only loosely
                 // checks that rows exist.
-                report("P0 export records.csv", csv != null && csv.Contains("编号") && (csvRows == 0 || csv.Contains("-20")), "csv rows=" + csvRows);
+                report("export records.csv", csv != null && csv.Contains("编号") && (csvRows == 0 || csv.Contains("-20")), "csv rows=" + csvRows);
                 string ck = api.RawGet("/api/export/checklists/siv.csv");
-                report("P0 export checklist csv", ck != null && ck.Contains("siv-01") && ck.Contains("关键"), ck != null ? ck.Length + ":" + ck.Substring(0, Math.Min(80, ck.Length)) : "null");
+                report("export checklist csv", ck != null && ck.Contains("siv-01") && ck.Contains("关键"), ck != null ? ck.Length + ":" + ck.Substring(0, Math.Min(80, ck.Length)) : "null");
                 if (mid != null)
                 {
                     string single = api.RawGet("/api/export/record/" + mid + ".csv");
-                    report("P0 export single record csv", single != null && single.Contains(mid), mid);
+                    report("export single record csv", single != null && single.Contains(mid), mid);
                 }
 
-                // Signing (P0): challenge issued.
+                // Signing: challenge issued.
                 var chal = Json.D(api.Post("/api/auth/challenge", new System.Collections.Generic.Dictionary<string, object>()));
                 report("signature challenge issued", chal != null && Json.S(chal, "nonce").Length > 5, Json.S(chal, "nonce"));
 
@@ -572,7 +572,7 @@ namespace PriteTor
                     Console.WriteLine("    [uitest] stage: after login, ShellShown=" + w.ShellShown);
                     report("UI login transitions to shell", w.ShellShown, w.ShellShown ? "shell entered" : "still login");
                 }
-                // P1: the subjects registry view (and the calendar/funnel below it)
+                // The subjects registry view (and the calendar/funnel below it)
                 // must construct and lay out without throwing.
                 if (w.ShellShown)
                 {
@@ -580,19 +580,19 @@ namespace PriteTor
                     bool navOk = w.UITestNavigate("subjects");
                     Thread.Sleep(2200);
                     Application.DoEvents();
-                    report("P1 subjects view renders", navOk && !w.IsDisposed, navOk ? "registry + calendar + funnel built" : "navigation failed");
-                    // P1 second screen must still render after the subjects view (no throw).
+                    report("subjects view renders", navOk && !w.IsDisposed, navOk ? "registry + calendar + funnel built" : "navigation failed");
+                    // The second screen must still render after the subjects view (no throw).
                     Console.WriteLine("    [uitest] stage: navigating to workflow");
                     bool wOk = w.UITestNavigate("workflow");
                     Thread.Sleep(1500);
                     Application.DoEvents();
-                    report("workflow view renders after P1", wOk && !w.IsDisposed, wOk ? "workflow ok" : "navigation failed");
-                    // P2: the documents view.
-                    Console.WriteLine("    [uitest] stage: navigating to documents (P2)");
+                    report("workflow view renders after subjects", wOk && !w.IsDisposed, wOk ? "workflow ok" : "navigation failed");
+                    // The documents view.
+                    Console.WriteLine("    [uitest] stage: navigating to documents");
                     bool dOk = w.UITestNavigate("documents");
                     Thread.Sleep(1800);
                     Application.DoEvents();
-                    report("P2 documents view renders", dOk && !w.IsDisposed, dOk ? "tmf registry + gaps built" : "navigation failed");
+                    report("documents view renders", dOk && !w.IsDisposed, dOk ? "tmf registry + gaps built" : "navigation failed");
                 }
                 w.Close(); w.Dispose();
             }
