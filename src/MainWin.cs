@@ -31,7 +31,7 @@ namespace PriteTor
 
         public MainWin(string port, string root)
         {
-            Text = "PriteTor - CRA & CRC Clinical Trial Workbench";
+            Text = Program.AppNameEn;
             Icon = Program.MakeIcon();
             Size = new Size(1440, 900);
             StartPosition = FormStartPosition.CenterScreen;

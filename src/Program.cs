@@ -13,7 +13,7 @@ namespace PriteTor
     internal static class Program
     {
         const string AppName = "PriteTor";
-        const string AppNameEn = "PriteTor - CRA & CRC Clinical Trial Workbench";
+        internal const string AppNameEn = "PriteTor - CRA & CRC Clinical Trial Workbench";
         static string root;
         /// <summary>
         /// Passed to the server as CRA_PORT and used by every probe and URL, so the launcher and
