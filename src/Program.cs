@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -152,7 +153,7 @@ namespace PriteTor
         {
             var it = new ToolStripMenuItem(text);
             it.Click += handler;
-            if (bold) it.Font = new System.Drawing.Font(it.Font, System.Drawing.FontStyle.Bold);
+            if (bold) it.Font = new Font(it.Font, FontStyle.Bold);
             return it;
         }
 
@@ -312,7 +313,7 @@ namespace PriteTor
 
         static void RunSelfTest()
         {
-            var report = new System.Action<string, bool, string>((name, ok, detail) =>
+            var report = new Action<string, bool, string>((name, ok, detail) =>
             {
                 Console.WriteLine((ok ? "  PASS  " : "  FAIL  ") + name + (detail.Length > 0 ? "  [" + detail + "]" : ""));
                 if (!ok) failures++;
@@ -376,7 +377,7 @@ namespace PriteTor
         // restores state. Run with `--clienttest`.
         static void RunClientTest()
         {
-            var report = new System.Action<string, bool, string>((name, ok, detail) =>
+            var report = new Action<string, bool, string>((name, ok, detail) =>
             {
                 Console.WriteLine((ok ? "  PASS  " : "  FAIL  ") + name + (detail.Length > 0 ? "  [" + detail + "]" : ""));
                 if (!ok) failures++;
@@ -409,7 +410,7 @@ namespace PriteTor
             try
             {
                 // Login.
-                var login = Json.D(api.Post("/api/auth/login", new System.Collections.Generic.Dictionary<string, object>
+                var login = Json.D(api.Post("/api/auth/login", new Dictionary<string, object>
                 {
                     { "username", user }, { "password", pass }
                 }));
@@ -426,9 +427,9 @@ namespace PriteTor
                 var state = Json.D(api.Get("/api/state"));
                 var quiz = Json.D(Json.G(state, "quiz"));
                 long before = quiz != null ? Json.I(quiz, "attempts") : 0L;
-                var patch = new System.Collections.Generic.Dictionary<string, object>
+                var patch = new Dictionary<string, object>
                 {
-                    { "quiz", new System.Collections.Generic.Dictionary<string, object> { { "attempts", before + 1 } } }
+                    { "quiz", new Dictionary<string, object> { { "attempts", before + 1 } } }
                 };
                 // The patch sends only quiz.attempts. The write is restored afterwards so the test
                 // leaves the stored count unchanged, but an exception between the two Puts skips
@@ -438,9 +439,9 @@ namespace PriteTor
                 var quiz2 = Json.D(Json.G(after, "quiz"));
                 report("state read/write roundtrip", quiz2 != null && Json.I(quiz2, "attempts") == before + 1, "attempts " + before + " -> " + (before + 1));
                 // Restore the original value so the workbench is unchanged.
-                api.Put("/api/state", new System.Collections.Generic.Dictionary<string, object>
+                api.Put("/api/state", new Dictionary<string, object>
                 {
-                    { "quiz", new System.Collections.Generic.Dictionary<string, object> { { "attempts", before } } }
+                    { "quiz", new Dictionary<string, object> { { "attempts", before } } }
                 });
 
                 // Records: demo records present, eight process types.
@@ -450,7 +451,7 @@ namespace PriteTor
                 {
                     object t0, r0;
                     records.TryGetValue("types", out t0); records.TryGetValue("records", out r0);
-                    System.Console.WriteLine("    [debug] types value type=" + (t0 == null ? "null" : t0.GetType().FullName)
+                    Console.WriteLine("    [debug] types value type=" + (t0 == null ? "null" : t0.GetType().FullName)
                         + "  entries=" + (t0 is System.Collections.IEnumerable && !(t0 is string) ? ((System.Collections.ICollection)t0).Count.ToString() : "?")
                         + " | records value type=" + (r0 == null ? "null" : r0.GetType().FullName));
                 }
@@ -487,7 +488,7 @@ namespace PriteTor
                 }
 
                 // Signing: challenge issued.
-                var chal = Json.D(api.Post("/api/auth/challenge", new System.Collections.Generic.Dictionary<string, object>()));
+                var chal = Json.D(api.Post("/api/auth/challenge", new Dictionary<string, object>()));
                 report("signature challenge issued", chal != null && Json.S(chal, "nonce").Length > 5, Json.S(chal, "nonce"));
 
                 // Role check: CRA has no user.manage.
@@ -500,7 +501,7 @@ namespace PriteTor
                 report("role permission enforced (no user.manage)", denied, denied ? "403" : "not denied");
 
                 // Logout.
-                api.Post("/api/auth/logout", new System.Collections.Generic.Dictionary<string, object>());
+                api.Post("/api/auth/logout", new Dictionary<string, object>());
                 var me2 = Json.D(api.Get("/api/auth/me"));
                 // After logout, /api/auth/me must not return a username; a missing user object
                 // also passes.
@@ -519,7 +520,7 @@ namespace PriteTor
         // briefly and disposes it, reporting construction failures and crashes.
         static void RunUITest()
         {
-            var report = new System.Action<string, bool, string>((name, ok, detail) =>
+            var report = new Action<string, bool, string>((name, ok, detail) =>
             {
                 Console.WriteLine((ok ? "  PASS  " : "  FAIL  ") + name + (detail.Length > 0 ? "  [" + detail + "]" : ""));
                 if (!ok) failures++;
@@ -552,7 +553,7 @@ namespace PriteTor
                 w.StartPosition = FormStartPosition.Manual;
                 // Opacity 0.02 and a far off-screen location keep the form real, so handles and
                 // layout are created, while it stays essentially invisible.
-                w.Location = new System.Drawing.Point(-32000, -32000);
+                w.Location = new Point(-32000, -32000);
                 Console.WriteLine("    [uitest] stage: showing window");
                 w.Show();
                 // The window has no Application.Run loop here, so DoEvents before and after each
@@ -629,10 +630,10 @@ namespace PriteTor
             {
                 g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
                 g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
-                g.Clear(System.Drawing.Color.Transparent);
-                using (var bg = new SolidBrush(System.Drawing.Color.FromArgb(255, 16, 34, 71)))
+                g.Clear(Color.Transparent);
+                using (var bg = new SolidBrush(Color.FromArgb(255, 16, 34, 71)))
                     g.FillEllipse(bg, 0, 0, 32, 32);
-                using (var shadow = new SolidBrush(System.Drawing.Color.FromArgb(90, 4, 7, 13)))
+                using (var shadow = new SolidBrush(Color.FromArgb(90, 4, 7, 13)))
                     g.FillEllipse(shadow, 0, 18, 32, 14);
                 Font gothic = null;
                 // The Font constructor may substitute a font without throwing, so the Georgia
@@ -641,7 +642,7 @@ namespace PriteTor
                 catch { gothic = new Font("Georgia", 15, FontStyle.Bold, GraphicsUnit.Pixel); }
                 using (gothic)
                 using (var fmt = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
-                using (var text = new SolidBrush(System.Drawing.Color.FromArgb(255, 244, 247, 250)))
+                using (var text = new SolidBrush(Color.FromArgb(255, 244, 247, 250)))
                 {
                     g.DrawString("CR", gothic, text, new RectangleF(-1, 0, 34, 33), fmt);
                 }
