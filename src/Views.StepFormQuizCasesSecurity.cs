@@ -132,7 +132,7 @@ namespace PriteTor
                 // The consent checkbox is stored in Tag so the submit handler can read it back
                 // without another captured variable.
                 sigBox.Tag = agree;
-                sigBox.Controls.Add(agree); sigBox.Height = 200;
+                sigBox.Controls.Add(agree);
                 wrap.Controls.Add(sigBox);
             }
 
